@@ -1,0 +1,6 @@
+namespace fendenix
+{
+    partial class RangeConverter
+    {
+    }
+}
