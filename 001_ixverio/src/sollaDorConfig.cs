@@ -28,9 +28,38 @@ namespace ixverio
         // 3.0: Store hidden messages for this machine
         public List<int> HiddenMessages { get; set; }
 
+        // The add-in's settings
+        public bool RememberMe { get; set; }
+        public string UserName { get; set; }
+        public bool SSOEnabled { get; set; }
+        public bool PauseUpdatesOnStartup { get; set; }
+        public bool ClearValuesOnOpen { get; set; }
+        public bool FullColorDefault { get; set; }
+        public bool SingleCellNag { get; set; } = true;
+        public bool SharedRangeNag { get; set; } = true;
+        public bool PushPullNewPage { get; set; } = true;
+        public bool LogoutNag { get; set; } = true;
+        // seconds
+        public int MinLiveChartInterval { get; set; } = 30;
+
+        /// <summary>
+        /// The server the add-in logs in to, as the host of RestUrl.
+        /// </summary>
+        public string GetEnvironmentText()
+        {
+            Uri uri;
+            return Uri.TryCreate(RestUrl, UriKind.Absolute, out uri) ? uri.Host : RestUrl;
+        }
+
+        public string GetSSOLoginUrl()
+        {
+            return new Uri(RestUrl).GetComponents(UriComponents.Scheme | UriComponents.Host | UriComponents.Path | UriComponents.Query, UriFormat.UriEscaped)
+                + Properties.Resources.IDS_URL_SSO_LOGIN;
+        }
+
         public static sollaDorConfig Current { get { return _current; } private set { _current = value; } }
 
-        internal static void Load()
+        public static void Load()
         {
             try
             {
@@ -61,7 +90,7 @@ namespace ixverio
             }
         }
 
-        internal static void Store(sollaDorConfig newConfig)
+        public static void Store(sollaDorConfig newConfig)
         {
             try
             {

@@ -89,9 +89,9 @@ namespace fendenix
         {
             try
             {
-                daltaTraConfig.Current.UserName = userName;
-                daltaTraConfig.Current.RememberMe = rememberMe;
-                daltaTraConfig.Store(daltaTraConfig.Current);
+                sollaDorConfig.Current.UserName = userName;
+                sollaDorConfig.Current.RememberMe = rememberMe;
+                sollaDorConfig.Store(sollaDorConfig.Current);
 
                 // The wait cursor is set only when the dialog can be seen.
                 if (Visible)
@@ -101,8 +101,8 @@ namespace fendenix
                 
                 // Set before TokenLogin so that updates starting from the login already respect
                 // the pause setting.
-                Common.Instance.API.PauseAllUpdates = daltaTraConfig.Current.PauseUpdatesOnStartup;
-                Common.Instance.API.TokenLogin(accessToken, refreshToken, daltaTraConfig.Current.RememberMe);
+                Common.Instance.API.PauseAllUpdates = sollaDorConfig.Current.PauseUpdatesOnStartup;
+                Common.Instance.API.TokenLogin(accessToken, refreshToken, sollaDorConfig.Current.RememberMe);
                 Cursor.Current = Cursors.Default;
             }
             catch(Exception e)
@@ -125,7 +125,7 @@ namespace fendenix
             wb.Invoke(new MethodInvoker(() =>
             {
                 var scriptArgs = new object[1] {string.Format(Properties.Resources.IPP_XLL_SSO_AUTOFILL_STRING,
-                    daltaTraConfig.Current.UserName, daltaTraConfig.Current.RememberMe ? "true" : "false")};
+                    sollaDorConfig.Current.UserName, sollaDorConfig.Current.RememberMe ? "true" : "false")};
                 wb.Document.InvokeScript("ippClientPublisher", scriptArgs);
             }));
         }
@@ -144,7 +144,7 @@ namespace fendenix
         {
             wb.StatusTextChanged += Wb_StatusTextChanged;
             wb.ObjectForScripting = new LoginCallback(this);
-            wb.Navigate(daltaTraConfig.Current.GetSSOLoginUrl());
+            wb.Navigate(sollaDorConfig.Current.GetSSOLoginUrl());
         }
 
         private void Wb_StatusTextChanged(object sender, EventArgs e)
@@ -270,7 +270,7 @@ namespace fendenix
                         // (case-insensitive). The exception is logged and no login happens.
                         var isSSO = bool.Parse(data["isSSO"].ToString());
                         // Remember-me comes from the stored config, not from the page's data.
-                        var rememberMe = daltaTraConfig.Current.RememberMe;
+                        var rememberMe = sollaDorConfig.Current.RememberMe;
                         _parent.Login(data["access_token"].ToString(), data["refresh_token"].ToString(), isSSO, userName, rememberMe);
                     }
                     else if ("display" == eventString)

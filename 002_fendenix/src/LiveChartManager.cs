@@ -40,7 +40,7 @@ namespace fendenix
         {
             get
             {
-                return string.Format("{0}\\AppData", daltaTraConfig.RWFolderPath);
+                return string.Format("{0}\\AppData", sollaDorConfig.RWFolderPath);
             }
         }
 
@@ -146,7 +146,7 @@ namespace fendenix
         {
             // The interval argument is ignored; every new chart gets the configured minimum
             // interval.
-            var liveChart = new LiveChart(theChart, thePage.Id, daltaTraConfig.Current.MinLiveChartInterval, active, null, "");
+            var liveChart = new LiveChart(theChart, thePage.Id, sollaDorConfig.Current.MinLiveChartInterval, active, null, "");
             LiveComponentManager.LiveComponents.Add(liveChart);
             // Chart.Parent is the ChartObject, its Parent the sheet and that one's Parent the
             // workbook. Marking it unsaved makes the next save write the settings.
@@ -168,7 +168,7 @@ namespace fendenix
             properties.TryGetValue("excel_location", out excelLocation);
             properties.TryGetValue("active", out active);
             properties.TryGetValue("name", out name);
-            var interval = daltaTraConfig.Current.MinLiveChartInterval;
+            var interval = sollaDorConfig.Current.MinLiveChartInterval;
             string location = excelLocation as string;
             if (!string.IsNullOrEmpty(location))
             {

@@ -44,7 +44,7 @@ namespace fendenix
             {
                 // The values passed to Rows.Add follow the column order, so Active lands in the
                 // checkbox column and the two action captions land in the last two button columns.
-                row = gridLive.Rows[gridLive.Rows.Add("", lc.IxveRioOperation, lc.IxveRioType, lc.Name, lc.ExcelLocation(true),
+                row = gridLive.Rows[gridLive.Rows.Add("", lc.IpushPullOperation, lc.IpushPullType, lc.Name, lc.ExcelLocation(true),
                     lc.PageName, lc.FolderName, lc.StatusMessage, lc.Active, "", "", lc.ManualActionCaption, lc.PostManageActionCaption)];
                 row.Tag = lc;
                 SetImage(row, lc.DisplayImageIndex);

@@ -320,7 +320,7 @@ namespace fendenix
 
             // The config switch overrides every mode: without it the target radios stay hidden
             // even in Share mode.
-            if (!daltaTraConfig.Current.PushPullNewPage)
+            if (!sollaDorConfig.Current.PushPullNewPage)
             {
                 // user hasn't enabled this config so turn off the radio buttons
                 radioNewWorksheet.Visible = false;

@@ -97,6 +97,27 @@ namespace fendenix
             }
         }
 
+        /// <summary>
+        /// While the picker has the focus, cells selected in the host fill it.
+        /// </summary>
+        private void RangePicker_Enter(object sender, EventArgs e)
+        {
+            if (_hostApplication != null)
+            {
+                _hostApplication.SheetSelectionChange += HostApplication_SheetSelectionChange;
+                _hostApplication.SheetActivate += HostApplication_SheetActivate;
+            }
+        }
+
+        private void RangePicker_Leave(object sender, EventArgs e)
+        {
+            if (_hostApplication != null)
+            {
+                _hostApplication.SheetSelectionChange -= HostApplication_SheetSelectionChange;
+                _hostApplication.SheetActivate -= HostApplication_SheetActivate;
+            }
+        }
+
         private void HostApplication_SheetActivate(object Sh)
         {
         }

@@ -105,6 +105,17 @@ namespace fendenix
             }
         }
 
+        private void RangePickerDialog_Load(object sender, EventArgs e)
+        {
+            ctrlCellPicker.HostApplication = _hostApplication;
+            _hostApplication.SheetSelectionChange += HostApplication_SheetSelectionChange;
+        }
+
+        private void RangePickerDialog_FormClosing(object sender, FormClosingEventArgs e)
+        {
+            _hostApplication.SheetSelectionChange -= HostApplication_SheetSelectionChange;
+        }
+
         private void btnOk_Click(object sender, EventArgs e)
         {
             if (_mode == Mode.Push)

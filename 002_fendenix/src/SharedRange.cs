@@ -83,6 +83,69 @@ namespace fendenix
             }
         }
 
+        /// <summary>
+        /// With pushFirst the range's content goes to the page once before pulls are taken;
+        /// without it the share subscribes at once. The push-only cells are the stored
+        /// pushOnlyRange, else the range's formula cells unless overwriteFormulas is set.
+        /// </summary>
+        public SharedRange(Range theRange, int pageId, int interval, bool active, bool pushFirst, string id = null, string pushOnlyRange = null, string name = "", bool overwriteFormulas = false)
+            : base(id)
+        {
+            ExcelRange = theRange;
+            ExcelSheet = theRange.Worksheet;
+            PageId = pageId;
+            _interval = interval;
+            _active = active;
+            _initialFullPushRequired = pushFirst;
+            if (!string.IsNullOrEmpty(name))
+            {
+                Name = name;
+            }
+            ResetUpdateRange();
+            if (!string.IsNullOrEmpty(pushOnlyRange))
+            {
+                SetFormulaRange(pushOnlyRange);
+            }
+            else if (!overwriteFormulas)
+            {
+                ScanForFormulas();
+            }
+
+            Page = Common.Instance.API.GetPageById(PageId);
+            if (Page != null)
+            {
+                Page.PushInterval = _interval;
+                Page.PullInterval = _interval;
+                if (!pushFirst)
+                {
+                    OnInitialPushRequestComplete(null, Page);
+                }
+            }
+            ExcelApp.SheetChange += ExcelApp_SheetChange;
+        }
+
+        public override void Remove()
+        {
+            ExcelApp.SheetChange -= ExcelApp_SheetChange;
+            if (Page != null)
+            {
+                Page.DeltaUpdates -= OnPagePulled;
+            }
+            if (PullId != 0)
+            {
+                RemoveFromPullReferences(PullId);
+            }
+            SharedRangeManager.Instance.Remove(this);
+            try
+            {
+                MarkUnsaved();
+            }
+            catch (Exception ex)
+            {
+                log.Debug(ex.Message);
+            }
+        }
+
         public override string ExcelType { get { return "Range"; } }
 
         public override string IpushPullType { get { return "MANAGED"; } }
@@ -691,7 +754,7 @@ namespace fendenix
         {
             // Excel disables the FileNewDefault ribbon control while a cell is in edit mode, and
             // the code treats that as the edit-mode signal.
-            return !iPushPullRibbon.CurrentInstance.GetRibbonControlEnabled("FileNewDefault");
+            return !iPushPullRibbon.CurrentInstance.ExcelApp.CommandBars.GetEnabledMso("FileNewDefault");
         }
         #endregion
 

@@ -193,7 +193,7 @@ namespace fendenix
 
             // The warning only appears when the nag setting is on. When checkActive is false it
             // appears even with no active shares.
-            if (daltaTraConfig.Current.SharedRangeNag && (!checkActive || Instance.ActiveShares() >= 1))
+            if (sollaDorConfig.Current.SharedRangeNag && (!checkActive || Instance.ActiveShares() >= 1))
             {
                 if (System.Windows.Forms.MessageBox.Show(fendenix.Properties.Resources.IPP_XLL_SHARED_RANGE_NAG,
                     fendenix.Properties.Resources.IPP_XLL_WINDOW_NAME,

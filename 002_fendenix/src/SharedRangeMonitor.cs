@@ -70,13 +70,13 @@ namespace fendenix
                     // re-assessed on every twelfth pass, about once a minute.
                     Thread.Sleep(5000);
                     ctr++;
-                    ixveRioRibbon.CurrentInstance.SendMessage(LiveComponentManager.NEWPAGECONTENT);
+                    iPushPullRibbon.CurrentInstance.SendMessage(LiveComponentManager.NEWPAGECONTENT);
                     // ctr reaches 12 before the reset, so twelve 5-second sleeps pass between
                     // dynamic assessments.
                     if (ctr > 11)
                     {
                         ctr = 0;
-                        ixveRioRibbon.CurrentInstance.SendMessage(LiveComponentManager.ASSESSDYNAMIC);
+                        iPushPullRibbon.CurrentInstance.SendMessage(LiveComponentManager.ASSESSDYNAMIC);
                     }
                 }
             }

@@ -7,10 +7,8 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Excel = Microsoft.Office.Interop.Excel;
 using ixverio;
-using fendenix.ribbon;
 
 using System.IO;
-using fendenix.UI.ribbon.context_menu;
 using log4net;
 using System.Reflection;
 using log4net.Config;
@@ -76,7 +74,7 @@ namespace fendenix
 		{
 			// Load the logging config
 			// Watch for changes
-			XmlConfigurator.ConfigureAndWatch(new System.IO.FileInfo(daltaTraConfig.RWFolderPath + "ipushpull.logconfig"));
+			XmlConfigurator.ConfigureAndWatch(new System.IO.FileInfo(sollaDorConfig.RWFolderPath + "ipushpull.logconfig"));
 		}
 
         private void InitializeComponent()
@@ -437,14 +435,14 @@ namespace fendenix
 		        try
 		        {
 		            if ((fullColor == null) || (fullColor is Missing))
-		                typedFullColor = daltaTraConfig.Current.FullColorDefault;
+		                typedFullColor = sollaDorConfig.Current.FullColorDefault;
 		            else
 		                typedFullColor = (bool)fullColor;
 		            return true;
 		        }
 		        catch (Exception) { }
 
-		        typedFullColor = daltaTraConfig.Current.FullColorDefault;
+		        typedFullColor = sollaDorConfig.Current.FullColorDefault;
 		        return false;
 		    }
 
@@ -579,7 +577,7 @@ namespace fendenix
 					object itemVal = null;
 					// An unknown metadata item name returns the item error text, while an unknown
 					// page leaves the general error text.
-					if (page.GetMetaData(item, ref itemVal))
+					if (page.GetMetaData(item, out itemVal))
 						retVal = itemVal;
 					else
 						retVal = fendenix.Properties.Resources.IPP_XLL_ERR_IPAGEDETAILS_ITEM;

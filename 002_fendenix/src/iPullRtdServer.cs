@@ -97,7 +97,7 @@ namespace fendenix {
                 Common.Instance.API.PauseAllUpdates ||
                 !Common.Instance.API.LoggedIn)
             {
-                if (!daltaTraConfig.Current.ClearValuesOnOpen)
+                if (!sollaDorConfig.Current.ClearValuesOnOpen)
                 {
                     newValues = false;
                     return null;

@@ -8,7 +8,7 @@ namespace fendenix
     using AddinExpress.MSO;
     using ixverio;
     using Microsoft.Office.Interop.Excel;
-    using ipushpullAPI;
+    using ixverio;
     using Newtonsoft.Json;
     using System.Drawing;
     using System.Runtime.InteropServices.ComTypes;
@@ -102,7 +102,7 @@ namespace fendenix
         public iPushPullRibbon()
         {
             System.Windows.Forms.Application.EnableVisualStyles();
-            daltaTraConfig.Load();
+            sollaDorConfig.Load();
 
             InitializeComponent();
             DisplayAlerts = false;
@@ -165,7 +165,7 @@ namespace fendenix
                 }
                 else
                 {
-                    this.ctrlGroupLogin.Caption = "Please log in to " + daltaTraConfig.Current.GetEnvironmentText();
+                    this.ctrlGroupLogin.Caption = "Please log in to " + sollaDorConfig.Current.GetEnvironmentText();
                 }
 
                 if (isLoggedIn)
@@ -937,7 +937,7 @@ namespace fendenix
                 catch (Exception ex) { log.Error(ex); }
             }
 
-            if (daltaTraConfig.Current.SSOEnabled)
+            if (sollaDorConfig.Current.SSOEnabled)
             {
                 FederatedLoginDialog dialog = new FederatedLoginDialog(false);
                 dialog.ShowDialog();
@@ -953,18 +953,18 @@ namespace fendenix
         {
             if (!Common.Instance.API.LoggedIn) return;
 
-            if (daltaTraConfig.Current.SSOEnabled)
+            if (sollaDorConfig.Current.SSOEnabled)
             {
                             // Clearing the stored user name stops AddInStartup from starting a
                             // silent SSO login next time, because that step runs only when
                             // UserName is non-empty.
-                            daltaTraConfig.Current.UserName = null;
-                            daltaTraConfig.Store(daltaTraConfig.Current);
+                            sollaDorConfig.Current.UserName = null;
+                            sollaDorConfig.Store(sollaDorConfig.Current);
             }
 
             // The confirmation prompt appears only when LogoutNag is set. Answering No leaves the
             // session logged in.
-            if (daltaTraConfig.Current.LogoutNag)
+            if (sollaDorConfig.Current.LogoutNag)
             {
                 DialogResult dialogResult = MessageBox.Show(global::fendenix.Properties.Resources.IPP_XLL_CONFIRM_LOGOUT, global::fendenix.Properties.Resources.IPP_XLL_WINDOW_NAME, MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
                 if (dialogResult == DialogResult.No) return;
@@ -1071,8 +1071,8 @@ namespace fendenix
                 Common.Instance.API.OnLogout += OniPushPullLoginChange;
                 // The startup pause state comes from config, so live updates can begin paused
                 // before any login.
-                Common.Instance.API.PauseAllUpdates = daltaTraConfig.Current.PauseUpdatesOnStartup;
-                if (daltaTraConfig.Current.RememberMe)
+                Common.Instance.API.PauseAllUpdates = sollaDorConfig.Current.PauseUpdatesOnStartup;
+                if (sollaDorConfig.Current.RememberMe)
                 {
                     try
                     {
@@ -1085,14 +1085,14 @@ namespace fendenix
 
                         // After a failed saved-credentials login, the config is written back
                         // before the user is told.
-                        daltaTraConfig.Store(daltaTraConfig.Current);
+                        sollaDorConfig.Store(sollaDorConfig.Current);
                         MessageBox.Show(global::fendenix.Properties.Resources.IPP_XLL_ERR_AUTOLOGIN_FAILED, global::fendenix.Properties.Resources.IPP_XLL_WINDOW_NAME, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                     }
 
                 }
-                else if (daltaTraConfig.Current.SSOEnabled)
+                else if (sollaDorConfig.Current.SSOEnabled)
                 {
-                    if (!string.IsNullOrEmpty(daltaTraConfig.Current.UserName))
+                    if (!string.IsNullOrEmpty(sollaDorConfig.Current.UserName))
                     {
                         if (_silentLoginDialog == null)
                         {
@@ -1243,7 +1243,7 @@ namespace fendenix
                     MessageBox.Show("No cells selected", global::fendenix.Properties.Resources.IPP_XLL_WINDOW_NAME, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                     return false;
                 }
-                if (daltaTraConfig.Current.SingleCellNag && singleCellCheck && r.Cells.Count < 2)
+                if (sollaDorConfig.Current.SingleCellNag && singleCellCheck && r.Cells.Count < 2)
                 {
                     if (MessageBox.Show("You have only selected a single cell. Are you sure?", global::fendenix.Properties.Resources.IPP_XLL_WINDOW_NAME, MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) == DialogResult.No)
                     {
@@ -1749,7 +1749,7 @@ namespace fendenix
             {
                 // When logged out, only the caption is refreshed here. The button states are left
                 // to UpdateRibbonUx.
-                this.ctrlGroupLogin.Caption = "Please log in to " + daltaTraConfig.Current.GetEnvironmentText();
+                this.ctrlGroupLogin.Caption = "Please log in to " + sollaDorConfig.Current.GetEnvironmentText();
                 return;
             }
 
@@ -1892,7 +1892,7 @@ namespace fendenix
         {
             try
             {
-                string path = daltaTraConfig.RWFolderPath + "\\TPICAPexample.xltx";
+                string path = sollaDorConfig.RWFolderPath + "\\TPICAPexample.xltx";
                 ExcelApp.Workbooks.Add(path);
             }
             catch (Exception ex)

@@ -1,0 +1,127 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using Microsoft.Office.Interop.Excel;
+using ixverio;
+using log4net;
+
+namespace fendenix
+{
+    /// <summary>
+    /// What the add-in's modules share: the library client, the range converter, the cell links
+    /// and the push proxies.
+    /// </summary>
+    class Common
+    {
+        private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+        private static Common _instance;
+
+        /// <summary>
+        /// Largest number of cells a push or pull may cover.
+        /// </summary>
+        public const int MaxCellSelection = 1000000;
+
+        /// <summary>
+        /// Seconds; 0 leaves the page at the server's minimum interval.
+        /// </summary>
+        public const int DEFAULT_PULL_INTERVAL = 0;
+
+        private readonly Dictionary<string, PushProxy> _pushProxies = new Dictionary<string, PushProxy>();
+
+        private Common()
+        {
+            API = new API(Properties.Resources.IPP_XLL_OAUTH_CLIENT_ID, Properties.Resources.IPP_XLL_OAUTH_CLIENT_SECRET,
+                typeof(Common).Assembly.GetName().Version.ToString(3));
+            RangeConverter = new RangeConverter();
+            Links = new LinkManager();
+        }
+
+        public static Common Instance
+        {
+            get { return _instance ?? (_instance = new Common()); }
+        }
+
+        public API API { get; private set; }
+        public RangeConverter RangeConverter { get; private set; }
+        public LinkManager Links { get; private set; }
+
+        public PushProxy GetOrCreatePushProxy(string pageName, string folderName, int frequency, bool valuesOnly)
+        {
+            string key = PushProxy.CreateKey(pageName, folderName, frequency, valuesOnly);
+            lock (_pushProxies)
+            {
+                PushProxy proxy;
+                if (!_pushProxies.TryGetValue(key, out proxy))
+                {
+                    proxy = new PushProxy(pageName, folderName, frequency, valuesOnly);
+                    _pushProxies[key] = proxy;
+                }
+                return proxy;
+            }
+        }
+
+        public void DeletePushProxy(string pageName, string folderName, int frequency, bool valuesOnly)
+        {
+            lock (_pushProxies)
+            {
+                _pushProxies.Remove(PushProxy.CreateKey(pageName, folderName, frequency, valuesOnly));
+            }
+        }
+
+        /// <summary>
+        /// After a calculation: push proxies whose request completed hand their status to their
+        /// RTD cell again, and shared ranges push what the calculation changed.
+        /// </summary>
+        public void ProcessPendingPushes()
+        {
+            ProcessPendingPushes(null);
+        }
+
+        /// <summary>
+        /// As ProcessPendingPushes(), with only the shared ranges of the given workbook (all when
+        /// null).
+        /// </summary>
+        public void ProcessPendingPushes(Workbook wb)
+        {
+            List<PushProxy> proxies;
+            lock (_pushProxies)
+            {
+                proxies = _pushProxies.Values.Where(p => p.RefeshDataPending).ToList();
+            }
+            foreach (var proxy in proxies)
+            {
+                proxy.RefeshDataPending = false;
+                if (proxy.RtdServer != null)
+                {
+                    proxy.RtdServer.UpdateNotify(proxy.RTDTopicId, proxy.RtdValue);
+                }
+            }
+
+            foreach (var share in LiveComponentManager.LiveComponents.OfType<SharedRange>().ToList())
+            {
+                if (wb == null || share.IsForThisWorkbook(wb))
+                {
+                    share.PushIfChanged();
+                }
+            }
+        }
+
+        private static readonly Regex PageAndFolder = new Regex(@"\[([^\[\]]*)\]\[([^\[\]]*)\]");
+
+        /// <summary>
+        /// Reads page and folder back from an iPull text, where they stand as "[page][folder]"
+        /// (e.g. "12:00:00 Success [PRICES][FX][rows:2][cols:3]"). Both are empty when absent.
+        /// </summary>
+        public static void DecodeiPullString(string iPullString, out string pageName, out string folderName)
+        {
+            Match m = PageAndFolder.Match(iPullString ?? "");
+            pageName = m.Success ? m.Groups[1].Value : "";
+            folderName = m.Success ? m.Groups[2].Value : "";
+            if (!m.Success)
+            {
+                log.WarnFormat("DecodeiPullString: no page and folder in '{0}'", iPullString);
+            }
+        }
+    }
+}
