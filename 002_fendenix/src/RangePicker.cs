@@ -105,7 +105,6 @@ namespace fendenix
             if (_hostApplication != null)
             {
                 _hostApplication.SheetSelectionChange += HostApplication_SheetSelectionChange;
-                _hostApplication.SheetActivate += HostApplication_SheetActivate;
             }
         }
 
@@ -114,7 +113,6 @@ namespace fendenix
             if (_hostApplication != null)
             {
                 _hostApplication.SheetSelectionChange -= HostApplication_SheetSelectionChange;
-                _hostApplication.SheetActivate -= HostApplication_SheetActivate;
             }
         }
 
