@@ -53,6 +53,8 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic Selection => _selection?.Worksheet == ActiveSheet ? _selection : ActiveSheet?.Selected;
         public RangeIndexer Range => new RangeIndexer(() => ActiveSheet, this);
 
+        public Range Union(Range a, Range b) => new Range(a.Worksheet, a.Rects.Concat(b.Rects.Where(r => !a.Rects.Contains(r))).ToList());
+
         public Range Intersect(Range a, Range b)
         {
             if (a.Worksheet != b.Worksheet) return null;
@@ -154,11 +156,12 @@ namespace Microsoft.Office.Interop.Excel
         public Workbook this[object index] => index is string s ? List.First(w => w.Name == s) : List[Convert.ToInt32(index) - 1];
         public IEnumerator GetEnumerator() => List.GetEnumerator();
 
-        /// <summary>host: a new workbook with one sheet, made active.</summary>
-        public Workbook Add()
+        /// <summary>A new workbook, made active: a copy of the template file if one is given, else one empty sheet.</summary>
+        public Workbook Add(object Template = null)
         {
             var wb = new Workbook(_app, "Book" + (List.Count + 1));
-            wb.Worksheets.Add();
+            if (Template is string file) { SaveFile.Read(wb, file); _app.Calculate(); }
+            else wb.Worksheets.Add();
             wb.Saved = true;
             return wb;
         }
@@ -236,7 +239,9 @@ namespace Microsoft.Office.Interop.Excel
         }
     }
 
-    public class Worksheet
+    public interface _Worksheet { RangeIndexer Range { get; } }
+
+    public class Worksheet : _Worksheet
     {
         static int _nextId;
         static readonly Dictionary<int, Worksheet> _byId = new Dictionary<int, Worksheet>();
