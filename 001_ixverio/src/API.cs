@@ -225,6 +225,7 @@ namespace ixverio
 
         public void CheckForMessages()
         {
+            new ServerMessagesRequest(this).ExecuteAsync(NewMessages);
         }
 
 

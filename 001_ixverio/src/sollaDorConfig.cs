@@ -26,7 +26,7 @@ namespace ixverio
         public ProxyDetails Proxy { get; set; }
 
         // 3.0: Store hidden messages for this machine
-        public List<int> HiddenMessages { get; set; }
+        public List<int> HiddenMessages { get; set; } = new List<int>();
 
         public static sollaDorConfig Current { get { return _current; } private set { _current = value; } }
 
