@@ -1,5 +1,6 @@
 namespace fendenix
 {
+    using ixverio;
     using Newtonsoft.Json.Linq;
     using System;
     using System.Threading.Tasks;

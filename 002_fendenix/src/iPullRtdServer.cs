@@ -1,5 +1,6 @@
 namespace fendenix {
     using AddinExpress.RTD;
+    using ixverio;
     using System;
     using System.Collections.Generic;
     using System.ComponentModel;

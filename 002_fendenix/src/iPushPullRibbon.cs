@@ -1096,7 +1096,7 @@ namespace fendenix
                     {
                         if (_silentLoginDialog == null)
                         {
-                            _silentLoginDialog = new FederatedLoginDialog(silentMode: true);
+                            _silentLoginDialog = new FederatedLoginDialog(silent: true);
                             // The silent dialog is shown only so that its window handle exists.
                             // Disabling it keeps the user from interacting with it.
                             _silentLoginDialog.Enabled = false;
