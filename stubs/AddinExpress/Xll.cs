@@ -106,14 +106,19 @@ namespace AddinExpress.MSO
             {
                 var method = container?.GetMethods(BindingFlags.Public | BindingFlags.Static).FirstOrDefault(m => m.Name == d.FunctionName);
                 if (method == null) { unbound.Add(d.FunctionName); continue; }
-                app.Functions[d.FunctionName] = args => Invoke(method, d, args);
+                // Called through a compiled delegate: reflection's Invoke would read a Missing argument as "use the default".
+                var arr = System.Linq.Expressions.Expression.Parameter(typeof(object[]));
+                var body = System.Linq.Expressions.Expression.Call(method, method.GetParameters().Select((p, i) => System.Linq.Expressions.Expression.Convert(
+                    System.Linq.Expressions.Expression.ArrayIndex(arr, System.Linq.Expressions.Expression.Constant(i)), p.ParameterType)));
+                var fn = System.Linq.Expressions.Expression.Lambda<Func<object[], object>>(System.Linq.Expressions.Expression.Convert(body, typeof(object)), arr).Compile();
+                app.Functions[d.FunctionName] = args => Invoke(method, fn, d, args);
             }
             return module;
         }
 
         static readonly string[] ErrorTexts = { "#NULL!", "#DIV/0!", "#VALUE!", "#REF!", "#NAME?", "#NUM!", "#N/A" };
 
-        static object Invoke(MethodInfo method, ADXExcelFunctionDescriptor d, object[] args)
+        static object Invoke(MethodInfo method, Func<object[], object> fn, ADXExcelFunctionDescriptor d, object[] args)
         {
             var ps = method.GetParameters();
             var call = new object[ps.Length];
@@ -129,7 +134,7 @@ namespace AddinExpress.MSO
                 }
                 call[i] = Convert(a, t);
             }
-            object result = method.Invoke(null, call);
+            object result = fn(call);
             return result is ADXExcelError e ? ErrorTexts[(int)e] : result;
         }
 

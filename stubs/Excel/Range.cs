@@ -243,26 +243,24 @@ namespace Microsoft.Office.Interop.Excel
 
         public Range Find(object What, object After = null, object LookIn = null, object LookAt = null, object SearchOrder = null, XlSearchDirection SearchDirection = XlSearchDirection.xlNext, object MatchCase = null, object MatchByte = null, object SearchFormat = null)
         {
-            _find = (Convert.ToString(What), LookIn is XlFindLookIn li ? li : XlFindLookIn.xlFormulas, LookAt is XlLookAt la ? la : XlLookAt.xlPart, MatchCase is bool mc && mc);
+            Worksheet.LastFind = (Convert.ToString(What), LookIn is XlFindLookIn li ? li : XlFindLookIn.xlFormulas, LookAt is XlLookAt la ? la : XlLookAt.xlPart, MatchCase is bool mc && mc);
             return FindFrom(After as Range);
         }
 
         public Range FindNext(object After = null) => FindFrom(After as Range);
 
-        (string what, XlFindLookIn lookIn, XlLookAt lookAt, bool matchCase) _find;
-
         Range FindFrom(Range after)
         {
             var all = Positions().OrderBy(p => p.r).ThenBy(p => p.c).ToList();
             int start = after == null ? 0 : all.IndexOf((after.Row, after.Column)) + 1;
-            var cmp = _find.matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
+            var cmp = Worksheet.LastFind.matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
             for (int i = 0; i < all.Count; i++)
             {
                 var p = all[(start + i) % all.Count];
                 var x = Worksheet.Get(p.r, p.c, false);
                 if (x == null) continue;
-                string s = _find.lookIn == XlFindLookIn.xlFormulas && x.Formula != null ? x.Formula : Calc.ToText(x.Value);
-                if (_find.lookAt == XlLookAt.xlWhole ? string.Equals(s, _find.what, cmp) : s.IndexOf(_find.what, cmp) >= 0) { var hit = At(p.r, p.c); hit._find = _find; return hit; }
+                string s = Worksheet.LastFind.lookIn == XlFindLookIn.xlFormulas && x.Formula != null ? x.Formula : Calc.ToText(x.Value);
+                if (Worksheet.LastFind.lookAt == XlLookAt.xlWhole ? string.Equals(s, Worksheet.LastFind.what, cmp) : s.IndexOf(Worksheet.LastFind.what, cmp) >= 0) return At(p.r, p.c);
             }
             return null;
         }

@@ -249,6 +249,7 @@ namespace Microsoft.Office.Interop.Excel
         internal readonly Dictionary<int, double> ColWidths = new Dictionary<int, double>();
         internal readonly Dictionary<int, double> RowHeights = new Dictionary<int, double>();
         internal Range Selected;
+        internal (string what, XlFindLookIn lookIn, XlLookAt lookAt, bool matchCase) LastFind;
         readonly List<ChartObject> _charts = new List<ChartObject>();
 
         public Workbook Parent { get; }
