@@ -69,6 +69,9 @@ namespace AddinExpress.MSO
         /// <summary>'Sheet'!$A$1:$B$2</summary>
         public string Address { get { var r = GetRange(); return $"'{r.Worksheet.Name}'!{r.get_Address()}"; } }
 
+        /// <summary>'[Book]Sheet'!$A$1, as the Range's external address.</summary>
+        public string ConvertToA1Style() => GetRange().get_Address(External: true);
+
         public static ADXExcelRef FromRange(Excel.Range r) =>
             new ADXExcelRef(r.Row - 1, r.Row + r.Rows.Count - 2, r.Column - 1, r.Column + r.Columns.Count - 2, r.Worksheet.StandInId, false);
     }
