@@ -9,8 +9,8 @@ using log4net;
 namespace fendenix
 {
     /// <summary>
-    /// What the add-in's modules share: the library client, the range converter, the cell links
-    /// and the push proxies.
+    /// What the add-in's modules share: the library client, the range converter, the cell links,
+    /// the push proxies and the pending pushes.
     /// </summary>
     class Common
     {
@@ -28,6 +28,8 @@ namespace fendenix
         public const int DEFAULT_PULL_INTERVAL = 0;
 
         private readonly Dictionary<string, PushProxy> _pushProxies = new Dictionary<string, PushProxy>();
+        private readonly Dictionary<string, PendingPush> _pendingPushes = new Dictionary<string, PendingPush>();
+        private readonly Dictionary<string, Content> _sentPushes = new Dictionary<string, Content>();
 
         private Common()
         {
@@ -70,8 +72,7 @@ namespace fendenix
         }
 
         /// <summary>
-        /// After a calculation: push proxies whose request completed hand their status to their
-        /// RTD cell again, and shared ranges push what the calculation changed.
+        /// After a calculation: the pushes that iPushFusion queued during it are sent.
         /// </summary>
         public void ProcessPendingPushes()
         {
@@ -79,32 +80,56 @@ namespace fendenix
         }
 
         /// <summary>
-        /// As ProcessPendingPushes(), with only the shared ranges of the given workbook (all when
-        /// null).
+        /// As ProcessPendingPushes(), with only the pushes queued from the given workbook (all when
+        /// null). A content equal to the one last sent under the same key is not sent again, so
+        /// the recalculation that the push status brings does not push once more.
         /// </summary>
         public void ProcessPendingPushes(Workbook wb)
         {
-            List<PushProxy> proxies;
-            lock (_pushProxies)
+            List<PendingPush> pushes;
+            lock (_pendingPushes)
             {
-                proxies = _pushProxies.Values.Where(p => p.RefeshDataPending).ToList();
-            }
-            foreach (var proxy in proxies)
-            {
-                proxy.RefeshDataPending = false;
-                if (proxy.RtdServer != null)
+                pushes = _pendingPushes.Where(p => wb == null || p.Value.Workbook == wb).Select(p => p.Value).ToList();
+                foreach (var push in pushes)
                 {
-                    proxy.RtdServer.UpdateNotify(proxy.RTDTopicId, proxy.RtdValue);
+                    _pendingPushes.Remove(push.Key);
                 }
             }
+            foreach (var push in pushes)
+            {
+                Content sent;
+                if (!API.LoggedIn || API.PauseAllUpdates || (_sentPushes.TryGetValue(push.Key, out sent) && push.Content.Equals(sent)))
+                {
+                    continue;
+                }
+                _sentPushes[push.Key] = push.Content;
+                push.Page.PushInterval = push.Interval;
+                push.Page.Push(push.Content, new PushRequestCompleted(push.PageName, push.FolderName, push.Interval, push.Update).HandlePushReqComplete);
+            }
+        }
 
-            foreach (var share in LiveComponentManager.LiveComponents.OfType<SharedRange>().ToList())
+        /// <summary>
+        /// Queues a push of content to page, sent by ProcessPendingPushes; a newer push under the
+        /// same page, folder, interval and update replaces it.
+        /// </summary>
+        public void QueuePush(ixverio.Page page, Content content, string pageName, string folderName, int interval, bool update, Workbook wb)
+        {
+            var push = new PendingPush { Key = PushProxy.CreateKey(pageName, folderName, interval, update), Page = page, Content = content,
+                PageName = pageName, FolderName = folderName, Interval = interval, Update = update, Workbook = wb };
+            lock (_pendingPushes)
             {
-                if (wb == null || share.IsForThisWorkbook(wb))
-                {
-                    share.PushIfChanged();
-                }
+                _pendingPushes[push.Key] = push;
             }
+        }
+
+        private class PendingPush
+        {
+            public string Key, PageName, FolderName;
+            public ixverio.Page Page;
+            public Content Content;
+            public int Interval;
+            public bool Update;
+            public Workbook Workbook;
         }
 
         private static readonly Regex PageAndFolder = new Regex(@"\[([^\[\]]*)\]\[([^\[\]]*)\]");
