@@ -588,6 +588,163 @@ namespace fendenix
 
 
 			/// <summary>
+			/// Queues the range's content for a push to the page after the calculation and shows the
+			/// page's push status through the push RTD server. Nothing is queued while updates are
+			/// paused or update is FALSE.
+			/// </summary>
+			public static string iPushFusion(string pageName, string folderName, object valueRange, object formatRange, object styleRange, object interval, object update, object fullColor)
+			{
+				if (IsInFunctionWizard())
+					return "";
+
+				int intInterval;
+				bool boolUpdate;
+				bool boolFullColor;
+
+				if (!ValidateInterval(interval, out intInterval) || (intInterval < 0))
+					return fendenix.Properties.Resources.IPP_XLL_ERR_INTERVAL;
+
+				if (!ValidateUpdate(update, out boolUpdate))
+					return fendenix.Properties.Resources.IPP_XLL_ERR_UPDATE;
+
+				ValidateFullColor(fullColor, out boolFullColor);
+
+				pageName = pageName.Trim();
+				folderName = folderName.Trim();
+
+				string rtnString = Module.CallWorksheetFunction(ADXExcelWorksheetFunction.Rtd,
+					"telnorex.iPushRtd",
+					null,
+					fendenix.Properties.Resources.IPP_RTD_IPUSH_GUID,
+					pageName,
+					folderName,
+					intInterval.ToString(),
+					boolUpdate.ToString()) as string;
+
+				if (!Common.Instance.API.LoggedIn)
+					return $"{DateTime.Now.ToString("HH:mm:ss")} {fendenix.Properties.Resources.IPP_XLL_NOT_LOGGED_IN}";
+
+				var page = Common.Instance.API.GetPageByName(folderName, pageName);
+				if (page == null)
+					return fendenix.Properties.Resources.IPP_XLL_INVALID_PAGE_OR_FOLDER;
+
+				if (boolUpdate && !Common.Instance.API.PauseAllUpdates)
+				{
+					// A single cell arrives as its value, a block as a 0-based array.
+					var values = valueRange as object[,] ?? new[,] { { valueRange } };
+					var formats = formatRange as ADXExcelRef;
+					var content = Common.Instance.RangeConverter.RangeToIPPContent(values, formats, styleRange as ADXExcelRef);
+					var app = iPushPullRibbon.CurrentInstance.ExcelApp;
+					if (boolFullColor && formats != null)
+						content = Common.Instance.RangeConverter.EnrichContentWithFullColors(app.Range[LinkManager.CreateLocationString(formats)], content);
+
+					var caller = Module.CallWorksheetFunction(ADXExcelWorksheetFunction.Caller) as ADXExcelRef;
+					Excel.Workbook wb = app.Range[LinkManager.CreateLocationString(caller)].Worksheet.Parent;
+					Common.Instance.QueuePush(page, content, pageName, folderName, intInterval, boolUpdate, wb);
+				}
+
+				if (String.IsNullOrEmpty(rtnString))
+					rtnString = page.LastPushStatusString;
+
+				if (!boolUpdate || Common.Instance.API.PauseAllUpdates)
+					rtnString += fendenix.Properties.Resources.IPP_XLL_PAUSED;
+
+				return rtnString;
+			}
+
+			/// <summary>
+			/// Links the calling cell to a page ("folder/page"); the cell shows displayText.
+			/// </summary>
+			public static string iPushFusionLink(string pageName, string folderName, string displayText)
+			{
+				if (IsInFunctionWizard())
+					return "";
+
+				if (String.IsNullOrWhiteSpace(pageName))
+					return fendenix.Properties.Resources.IPP_XLL_ERR_IPUSHLINK_PAGE;
+
+				if (String.IsNullOrWhiteSpace(folderName))
+					return fendenix.Properties.Resources.IPP_XLL_ERR_IPUSHLINK_FOLDER;
+
+				RegisterLink(false, folderName.Trim() + "/" + pageName.Trim());
+				return displayText ?? "";
+			}
+
+			/// <summary>
+			/// Links the calling cell to an external web page; the cell shows displayText.
+			/// </summary>
+			public static string iPushFusionExternalLink(string URL, string displayText)
+			{
+				if (IsInFunctionWizard())
+					return "";
+
+				if (String.IsNullOrWhiteSpace(URL))
+					return fendenix.Properties.Resources.IPP_XLL_ERR_IPUSHLINK_URL;
+
+				RegisterLink(true, URL.Trim());
+				return displayText ?? "";
+			}
+
+			/// <summary>
+			/// The link RTD server keeps the calling cell's link in Common.Instance.Links, where
+			/// RangeConverter finds it when the cell is pushed.
+			/// </summary>
+			private static void RegisterLink(bool external, string url)
+			{
+				var caller = Module.CallWorksheetFunction(ADXExcelWorksheetFunction.Caller) as ADXExcelRef;
+				Module.CallWorksheetFunction(ADXExcelWorksheetFunction.Rtd,
+					"telnorex.iPushLinkRtd",
+					null,
+					fendenix.Properties.Resources.IPP_RTD_IPUSHLINK_GUID,
+					LinkManager.CreateLocationString(caller),
+					true.ToString(),
+					external.ToString(),
+					url);
+			}
+
+			/// <summary>
+			/// The time, every interval seconds (0 or omitted: the server's default), as text unless
+			/// text is FALSE.
+			/// </summary>
+			public static object iPullFusionTime(object interval, object text)
+			{
+				if (IsInFunctionWizard())
+					return "";
+
+				int intInterval;
+				if (!ValidateInterval(interval, out intInterval) || (intInterval < 0))
+					return fendenix.Properties.Resources.IPP_XLL_ERR_INTERVAL;
+
+				return Module.CallWorksheetFunction(ADXExcelWorksheetFunction.Rtd,
+					"telnorex.iPullTimeRtd",
+					null,
+					intInterval.ToString(),
+					text is bool ? text.ToString() : "") ?? "";
+			}
+
+			/// <summary>
+			/// Times numTests conversions of the contents range to page content, with its styles when
+			/// extractStyle is TRUE.
+			/// </summary>
+			public static string iRangeTestFusion(object contents, bool extractStyle, int numTests)
+			{
+				if (IsInFunctionWizard())
+					return "";
+
+				var cells = contents as ADXExcelRef;
+				if (cells == null)
+					return fendenix.Properties.Resources.IPP_XLL_ERROR;
+
+				numTests = Math.Max(1, numTests);
+				var values = new object[cells.RowLast - cells.RowFirst + 1, cells.ColumnLast - cells.ColumnFirst + 1];
+				var watch = System.Diagnostics.Stopwatch.StartNew();
+				for (int i = 0; i < numTests; i++)
+					Common.Instance.RangeConverter.RangeToIPPContent(values, cells, extractStyle ? cells : null);
+
+				return $"{numTests} x {values.GetLength(0)}x{values.GetLength(1)} cells: {watch.ElapsedMilliseconds} ms";
+			}
+
+			/// <summary>
 			/// Function arguments are not evaluated while the function wizard is open, unless the
 			/// flag is raised during find and replace, which is then treated as a normal
 			/// recalculation.
