@@ -247,7 +247,8 @@ namespace AddinExpress.MSO
     /// <summary>
     /// The RTD side of the host: starts a server by its ProgId on first use, connects each topic
     /// (one id per progId, calling cell and topic strings), and on UpdateNotify posts a refresh to
-    /// the UI context: RefreshData from every server, then a recalculation.
+    /// the UI context: RefreshData from every server, then a recalculation of the cells whose
+    /// topics got new data and their dependents.
     /// </summary>
     internal class RtdHost : IRTDUpdateEvent
     {
@@ -255,6 +256,7 @@ namespace AddinExpress.MSO
         readonly Dictionary<string, IRtdServer> _servers = new Dictionary<string, IRtdServer>(StringComparer.OrdinalIgnoreCase);
         readonly Dictionary<string, int> _ids = new Dictionary<string, int>();
         readonly Dictionary<int, object> _values = new Dictionary<int, object>();
+        readonly Dictionary<int, Excel.Range> _callers = new Dictionary<int, Excel.Range>();
         int _nextId, _posted;
 
         internal RtdHost(Excel.Application app) { _app = app; }
@@ -272,6 +274,7 @@ namespace AddinExpress.MSO
             if (!_ids.TryGetValue(key, out int id))
             {
                 _ids[key] = id = ++_nextId;
+                _callers[id] = caller;
                 Array strings = topics.Cast<object>().ToArray();
                 bool newValues = true;
                 object v = server.ConnectData(id, ref strings, ref newValues);
@@ -293,7 +296,13 @@ namespace AddinExpress.MSO
             {
                 int count = 0;
                 Array data = server.RefreshData(ref count);
-                for (int i = 0; i < count; i++) { _values[System.Convert.ToInt32(data.GetValue(0, i))] = data.GetValue(1, i); any = true; }
+                for (int i = 0; i < count; i++)
+                {
+                    int id = System.Convert.ToInt32(data.GetValue(0, i));
+                    _values[id] = data.GetValue(1, i);
+                    if (_callers.TryGetValue(id, out var caller) && caller != null) Excel.Calc.MarkDirty(caller, true);
+                    any = true;
+                }
             }
             if (any) _app.Calculate();
         }

@@ -73,37 +73,58 @@ namespace Microsoft.Office.Interop.Excel
 
         // ------------------------------------------------------------------ recalculation
 
-        internal static void Recalculate(Application app)
+        /// <summary>Calculates the dirty formula cells (every formula cell when full).</summary>
+        internal static void Recalculate(Application app, bool full)
         {
-            app.CalcPass++;
+            var formulas = app.Workbooks.List.SelectMany(w => w.Worksheets.List).SelectMany(ws => ws.CellMap.Where(kv => kv.Value.Formula != null).Select(kv => (ws, kv.Key, kv.Value))).ToList();
+            if (full) foreach (var f in formulas) f.Value.Dirty = true;
             app.Calculating = true;
             try
             {
-                foreach (var ws in app.Workbooks.List.SelectMany(w => w.Worksheets.List).ToList())
-                    foreach (var kv in ws.CellMap.Where(kv => kv.Value.Formula != null).ToList())
-                        EnsureCalculated(ws, kv.Key.Item1, kv.Key.Item2, kv.Value);
+                foreach (var (ws, at, cell) in formulas) EnsureCalculated(ws, at.Item1, at.Item2, cell);
             }
             finally { app.Calculating = false; }
         }
 
-        /// <summary>During a recalculation a formula cell read before its turn is calculated first.</summary>
+        /// <summary>
+        /// Marks dirty the formula cells whose references cover the target (and the target's own
+        /// formula cells when self), then, transitively, their dependents.
+        /// </summary>
+        internal static void MarkDirty(Range target, bool self)
+        {
+            bool Covers(Worksheet ws, Rect a) => ws == target.Worksheet && target.Rects.Any(t => t.Intersect(a) != null);
+            foreach (var ws in target.Application.Workbooks.List.SelectMany(w => w.Worksheets.List).ToList())
+                foreach (var kv in ws.CellMap.Where(kv => kv.Value.Formula != null).ToList())
+                {
+                    var area = kv.Value.Array ?? new Rect(kv.Key.Item1, kv.Key.Item2, kv.Key.Item1, kv.Key.Item2);
+                    var refs = ws.Get(area.R1, area.C1, false)?.Refs ?? new List<Range>();
+                    if (kv.Value.Dirty || !(self && Covers(ws, area) || refs.Any(rf => rf.Rects.Any(a => Covers(rf.Worksheet, a))))) continue;
+                    for (int i = area.R1; i <= area.R2; i++)
+                        for (int j = area.C1; j <= area.C2; j++) ws.Get(i, j, true).Dirty = true;
+                    MarkDirty(new Range(ws, new List<Rect> { area }), false);
+                }
+        }
+
+        /// <summary>During a recalculation a dirty formula cell read before its turn is calculated first.</summary>
         internal static void EnsureCalculated(Worksheet ws, int r, int c, XCell cell)
         {
             var app = ws.Application;
-            if (!app.Calculating || cell.Formula == null || cell.CalcPass == app.CalcPass) return;
+            if (!app.Calculating || cell.Formula == null || !cell.Dirty) return;
             if (cell.Array != null) { r = cell.Array.R1; c = cell.Array.C1; cell = ws.Get(r, c, true); }
             EvaluateCell(ws, r, c, cell);
         }
 
+        /// <summary>Calculates a formula cell (the top left of an array), recording the references it reads.</summary>
         internal static void EvaluateCell(Worksheet ws, int r, int c, XCell cell)
         {
             var app = ws.Application;
             var area = cell.Array ?? new Rect(r, c, r, c);
             var cells = new List<XCell>();
             for (int i = area.R1; i <= area.R2; i++)
-                for (int j = area.C1; j <= area.C2; j++) { var x = ws.Get(i, j, true); x.CalcPass = app.CalcPass; cells.Add(x); }
+                for (int j = area.C1; j <= area.C2; j++) { var x = ws.Get(i, j, true); x.Dirty = false; cells.Add(x); }
             object result;
-            try { result = app.WithCaller(new Range(ws, new List<Rect> { area }), () => Evaluate(app, ws, cell.Formula)); }
+            cell.Refs = new List<Range>();
+            try { result = app.WithCaller(new Range(ws, new List<Rect> { area }), () => Evaluate(app, ws, cell.Formula, cell.Refs)); }
             catch (Exception) { result = ErrValue; }
             if (result is Range rg) result = rg.Value2;
             for (int i = 0; i < area.Rows; i++)
@@ -120,14 +141,14 @@ namespace Microsoft.Office.Interop.Excel
 
         // ------------------------------------------------------------------ formulas
 
-        /// <summary>Evaluates a formula (with or without "=" or "{=...}"); a reference comes back as a Range.</summary>
-        internal static object Evaluate(Application app, Worksheet ws, string formula)
+        /// <summary>Evaluates a formula (with or without "=" or "{=...}"); a reference comes back as a Range and is added to refs.</summary>
+        internal static object Evaluate(Application app, Worksheet ws, string formula, List<Range> refs = null)
         {
             string f = formula.Trim();
             if (f.StartsWith("{") && f.EndsWith("}")) f = f.Substring(1, f.Length - 2);
             if (f.StartsWith("=")) f = f.Substring(1);
             int pos = 0;
-            object v = Expr(app, ws, f, ref pos);
+            object v = Expr(app, ws, f, ref pos, refs);
             Skip(f, ref pos);
             if (pos != f.Length) throw new FormatException("Unexpected text in " + formula);
             return v;
@@ -135,7 +156,7 @@ namespace Microsoft.Office.Interop.Excel
 
         static void Skip(string f, ref int pos) { while (pos < f.Length && char.IsWhiteSpace(f[pos])) pos++; }
 
-        static object Expr(Application app, Worksheet ws, string f, ref int pos)
+        static object Expr(Application app, Worksheet ws, string f, ref int pos, List<Range> refs)
         {
             Skip(f, ref pos);
             if (pos >= f.Length || f[pos] == ',' || f[pos] == ')') return Missing.Value;
@@ -163,7 +184,7 @@ namespace Microsoft.Office.Interop.Excel
                 else
                     while (true)
                     {
-                        args.Add(Expr(app, ws, f, ref pos));
+                        args.Add(Expr(app, ws, f, ref pos, refs));
                         Skip(f, ref pos);
                         if (pos >= f.Length) throw new FormatException("Unclosed call");
                         if (f[pos++] == ')') break;
@@ -176,7 +197,9 @@ namespace Microsoft.Office.Interop.Excel
             string word = f.Substring(start, pos - start).Trim();
             if (word.Equals("TRUE", StringComparison.OrdinalIgnoreCase)) return true;
             if (word.Equals("FALSE", StringComparison.OrdinalIgnoreCase)) return false;
-            return Refs.Parse(app, ws, word);
+            var range = Refs.Parse(app, ws, word);
+            refs?.Add(range);
+            return range;
         }
 
         // ------------------------------------------------------------------ values and text

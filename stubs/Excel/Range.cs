@@ -34,7 +34,8 @@ namespace Microsoft.Office.Interop.Excel
         public object Value;
         public string Formula;
         public Rect Array;                 // set on every cell of an array formula
-        public int CalcPass;
+        public bool Dirty;                 // to be calculated at the next recalculation
+        public List<Range> Refs;           // the references the formula read when last calculated (top left of an array)
         public string NumberFormat = "General";
         public string FontName = "Calibri";
         public double FontSize = 11;

@@ -19,7 +19,6 @@ namespace Microsoft.Office.Interop.Excel
     {
         readonly ConcurrentQueue<Action> _queue = new ConcurrentQueue<Action>();
         int _calcPosted;
-        internal int CalcPass;
         internal bool Calculating;
         Range _selection;
 
@@ -69,14 +68,18 @@ namespace Microsoft.Office.Interop.Excel
 
         public dynamic Evaluate(object Name) => Calc.Evaluate(this, ActiveSheet, Convert.ToString(Name));
 
-        public void Calculate()
+        /// <summary>Calculates the dirty cells: those whose inputs changed or whose RTD topics got new data, and their dependents.</summary>
+        public void Calculate() => Calculate(false);
+
+        /// <summary>Calculates every formula.</summary>
+        public void CalculateFull() => Calculate(true);
+
+        void Calculate(bool full)
         {
             Interlocked.Exchange(ref _calcPosted, 0);
-            Calc.Recalculate(this);
+            Calc.Recalculate(this, full);
             if (EnableEvents) AfterCalculate?.Invoke();
         }
-
-        public void CalculateFull() => Calculate();
 
         /// <summary>host: runs the action later on the UI context, or queues it for DoEvents when there is none.</summary>
         public void Post(Action action)
@@ -106,6 +109,7 @@ namespace Microsoft.Office.Interop.Excel
         internal void Changed(Range target)
         {
             if (EnableEvents) SheetChange?.Invoke(target.Worksheet, target);
+            Calc.MarkDirty(target, false);
             PostCalculate();
         }
 
@@ -160,7 +164,7 @@ namespace Microsoft.Office.Interop.Excel
         public Workbook Add(object Template = null)
         {
             var wb = new Workbook(_app, "Book" + (List.Count + 1));
-            if (Template is string file) { SaveFile.Read(wb, file); _app.Calculate(); }
+            if (Template is string file) { SaveFile.Read(wb, file); _app.CalculateFull(); }
             else wb.Worksheets.Add();
             wb.Saved = true;
             return wb;
@@ -171,7 +175,7 @@ namespace Microsoft.Office.Interop.Excel
             var wb = new Workbook(_app, System.IO.Path.GetFileName(Filename)) { FullName = System.IO.Path.GetFullPath(Filename) };
             SaveFile.Read(wb, Filename);
             wb.Saved = true;
-            _app.Calculate();
+            _app.CalculateFull();
             return wb;
         }
 
