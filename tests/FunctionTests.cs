@@ -58,6 +58,11 @@ namespace tests
             Until(() => Text(pull, "C1") == "7" && Server()[0, 1].Value == "7");
             Assert.DoesNotContain("ERROR", Text(Sheet, "A1"));
 
+            // Pushed once per change: the push status's recalculation and the pull's refreshes send nothing more.
+            int seq = Server().SequenceNumber;
+            for (int i = 0; i < 60; i++) { Thread.Sleep(50); App.DoEvents(); }
+            Assert.Equal(seq, Server().SequenceNumber);
+
             Sheet.Range["C2"].Value = 8;
             Until(() => Text(pull, "C1") == "8" && Server()[0, 0].Value == "ABC");
 

@@ -29,7 +29,6 @@ namespace fendenix
 
         private readonly Dictionary<string, PushProxy> _pushProxies = new Dictionary<string, PushProxy>();
         private readonly Dictionary<string, PendingPush> _pendingPushes = new Dictionary<string, PendingPush>();
-        private readonly Dictionary<string, Content> _sentPushes = new Dictionary<string, Content>();
 
         private Common()
         {
@@ -81,8 +80,7 @@ namespace fendenix
 
         /// <summary>
         /// As ProcessPendingPushes(), with only the pushes queued from the given workbook (all when
-        /// null). A content equal to the one last sent under the same key is not sent again, so
-        /// the recalculation that the push status brings does not push once more.
+        /// null).
         /// </summary>
         public void ProcessPendingPushes(Workbook wb)
         {
@@ -97,12 +95,10 @@ namespace fendenix
             }
             foreach (var push in pushes)
             {
-                Content sent;
-                if (!API.LoggedIn || API.PauseAllUpdates || (_sentPushes.TryGetValue(push.Key, out sent) && push.Content.Equals(sent)))
+                if (!API.LoggedIn || API.PauseAllUpdates)
                 {
                     continue;
                 }
-                _sentPushes[push.Key] = push.Content;
                 push.Page.PushInterval = push.Interval;
                 push.Page.Push(push.Content, new PushRequestCompleted(push.PageName, push.FolderName, push.Interval, push.Update).HandlePushReqComplete);
             }

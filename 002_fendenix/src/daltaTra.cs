@@ -628,7 +628,12 @@ namespace fendenix
 				if (page == null)
 					return fendenix.Properties.Resources.IPP_XLL_INVALID_PAGE_OR_FOLDER;
 
-				if (boolUpdate && !Common.Instance.API.PauseAllUpdates)
+				// A recalculation brought by the push status (the proxy's pending refresh) has
+				// nothing new to send.
+				var proxy = Common.Instance.GetOrCreatePushProxy(pageName, folderName, intInterval, boolUpdate);
+				if (proxy.RefeshDataPending)
+					proxy.RefeshDataPending = false;
+				else if (boolUpdate && !Common.Instance.API.PauseAllUpdates)
 				{
 					// A single cell arrives as its value, a block as a 0-based array.
 					var values = valueRange as object[,] ?? new[,] { { valueRange } };
