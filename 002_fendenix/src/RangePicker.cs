@@ -97,6 +97,25 @@ namespace fendenix
             }
         }
 
+        /// <summary>
+        /// While the picker has the focus, cells selected in the host fill it.
+        /// </summary>
+        private void RangePicker_Enter(object sender, EventArgs e)
+        {
+            if (_hostApplication != null)
+            {
+                _hostApplication.SheetSelectionChange += HostApplication_SheetSelectionChange;
+            }
+        }
+
+        private void RangePicker_Leave(object sender, EventArgs e)
+        {
+            if (_hostApplication != null)
+            {
+                _hostApplication.SheetSelectionChange -= HostApplication_SheetSelectionChange;
+            }
+        }
+
         private void HostApplication_SheetActivate(object Sh)
         {
         }
