@@ -85,7 +85,8 @@ namespace tests
             var picker = Application.OpenForms.OfType<RangePickerDialog>().Last();
             Find<TextBox>(picker, "ctrlCellPicker").Text = functionCell;
             var ok = Find<Button>(picker, "btnOk");
-            shown?.AddRange(msgs.Concat(Modal(() => typeof(Button).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ok, new object[] { EventArgs.Empty }))));
+            msgs.AddRange(Modal(() => typeof(Button).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ok, new object[] { EventArgs.Empty })));
+            shown?.AddRange(msgs);
         }
 
         [Fact]
@@ -181,7 +182,7 @@ namespace tests
             Assert.Equal("Tenor", Text("E10"));
         }
 
-        [Fact(Skip = "Not yet passing: after RangePickerDialog's OK the function cell stays empty")]
+        [Fact]
         public void LivePullWritesItsFormulasFollowsThePageAndRefusesItsFunctionInTheRange()
         {
             Start(true);
@@ -218,18 +219,21 @@ namespace tests
             Assert.DoesNotContain(Res.IPP_XLL_PAUSED, Text("A1"));
         }
 
-        [Fact(Skip = "Not yet passing: rests on the live pull above")]
+        [Fact]
         public void SnapshotSavesValuesWhereTheLivePullFormulasWere()
         {
             Start(true);
+            var page = Api.GetPageByName("Markets", "Rates");
+            page.PullStatic();
+            string rate = Convert.ToString(page.Content[2, 1].Value);
             LivePull();
-            Until(() => Text("C4") == "5.31");
+            Until(() => Text("C4") == rate);
             var original = Loader.App.ActiveWorkbook;
             string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
             Loader.App.SaveAsFilenamePrompt = initial => file;
             Ribbon("Snapshot").DoClick();
             var copy = Loader.App.Workbooks.Open(file).Worksheets[1];
-            Assert.Equal("5.31", Convert.ToString(copy.Range["C4"].Value));
+            Assert.Equal(rate, Convert.ToString(copy.Range["C4"].Value));
             Assert.DoesNotContain("iPull", (string)copy.Range["C4"].Formula + copy.Range["A1"].Formula);
             Assert.Equal("=iPullFusionDisplay(A1)", original.Worksheets[1].Range["C4"].Formula);
         }
