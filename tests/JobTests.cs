@@ -65,7 +65,8 @@ namespace tests
         {
             var tree = Find<TreeView>(f, "treePages");
             tree.SelectedNode = tree.Nodes.Cast<TreeNode>().First(n => n.Text == "Markets").Nodes.Cast<TreeNode>().First(n => n.Text == "Rates");
-            Find<RadioButton>(f, newWorksheet ? "radioNewWorksheet" : "radioSelectedRange").Checked = true;
+            var target = Find<RadioButton>(f, newWorksheet ? "radioNewWorksheet" : "radioSelectedRange");
+            if (target.Visible) target.Checked = true;
             Find<Button>(f, "btnOK").PerformClick();
         };
 

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace tests
 {
-    /// <summary>Starts the REST server stand-in on a free local port and points sollaDor.config at it.</summary>
+    /// <summary>Starts the REST server stand-in on a free local port and points sollaDor.config at it (PushPullNewPage as the shipped file sets it).</summary>
     public class ServerFixture : IDisposable
     {
         public const int TokenLifetime = 3;
@@ -32,7 +32,7 @@ namespace tests
             _server.Start();
             _server.BeginOutputReadLine();
             Assert.True(listening.Wait(20000), "server stand-in did not start");
-            sollaDorConfig.Store(new sollaDorConfig { RestUrl = "http://127.0.0.1:" + port + "/", PreviewUrl = "http://127.0.0.1:" + port + "/" });
+            sollaDorConfig.Store(new sollaDorConfig { RestUrl = "http://127.0.0.1:" + port + "/", PreviewUrl = "http://127.0.0.1:" + port + "/", PushPullNewPage = true });
         }
 
         public void Dispose() => _server.Kill();

@@ -37,7 +37,7 @@ namespace ixverio
         public bool FullColorDefault { get; set; }
         public bool SingleCellNag { get; set; } = true;
         public bool SharedRangeNag { get; set; } = true;
-        public bool PushPullNewPage { get; set; } = true;
+        public bool PushPullNewPage { get; set; }
         public bool LogoutNag { get; set; } = true;
         // seconds
         public int MinLiveChartInterval { get; set; } = 30;
