@@ -201,10 +201,11 @@ namespace tests
         [Fact]
         public void CheckForMessagesFillsMessagesAndHiddenOnesStayAway()
         {
-            var api = Login("bob");
+            // Login checks for messages itself; one request at a time, or a late reply brings back the hidden one.
+            var api = New();
             var arrived = new AutoResetEvent(false);
             api.OnNewMessages += (s, e) => arrived.Set();
-            api.CheckForMessages();
+            api.Login("bob@example.com", "bob-pass", false);
             Assert.True(arrived.WaitOne(10000));
             Assert.Contains(api.Messages, m => m.Id == 1 && m.Title == "Welcome");
 
