@@ -8,4 +8,5 @@ export MONO_IOMAP=all
 mono stubs/Server/bin/Debug/net48/ServerStandIn.exe --port 8765 & server=$!
 trap 'kill $server' EXIT
 until (exec 3<>/dev/tcp/127.0.0.1/8765) 2>/dev/null; do sleep 0.2; done
-${DISPLAY:+env} ${DISPLAY:-xvfb-run -a} mono stubs/Excel/Host/bin/Debug/net48/ExcelHost.exe
+exe=stubs/Excel/Host/bin/Debug/net48/ExcelHost.exe
+if [ -n "${DISPLAY:-}" ]; then mono "$exe"; else xvfb-run -a mono "$exe"; fi
