@@ -18,6 +18,7 @@ namespace ExcelHost
         readonly ToolStrip tabs = new ToolStrip { Dock = DockStyle.Bottom, GripStyle = ToolStripGripStyle.Hidden };
         readonly Timer timer = new Timer { Interval = 200 };
         bool syncing;
+        string editStart;
 
         public HostForm(Excel.Application app, ADXAddinModule module)
         {
@@ -29,8 +30,9 @@ namespace ExcelHost
                 grid.Columns[c].HeaderText = ((char)('A' + c)).ToString();
             grid.RowHeadersWidth = 50;
             grid.CellValueNeeded += (s, e) => e.Value = Cell(e.RowIndex, e.ColumnIndex).Text;
-            grid.EditingControlShowing += (s, e) => e.Control.Text = Cell(grid.CurrentCell.RowIndex, grid.CurrentCell.ColumnIndex).Formula;
-            grid.CellValuePushed += (s, e) => Enter(Cell(e.RowIndex, e.ColumnIndex), e.Value as string ?? "");
+            grid.EditingControlShowing += (s, e) => e.Control.Text = editStart = Cell(grid.CurrentCell.RowIndex, grid.CurrentCell.ColumnIndex).Formula;
+            // An unchanged edit writes nothing back: the add-in may have filled the cell meanwhile.
+            grid.CellValuePushed += (s, e) => { if ((e.Value as string ?? "") != editStart) Enter(Cell(e.RowIndex, e.ColumnIndex), e.Value as string ?? ""); };
             grid.SelectionChanged += (s, e) => SelectFromGrid();
             grid.RowPostPaint += (s, e) => TextRenderer.DrawText(e.Graphics, (e.RowIndex + 1).ToString(), grid.Font, e.RowBounds.Location + new System.Drawing.Size(4, 4), grid.RowHeadersDefaultCellStyle.ForeColor);
             formulaBar.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter && grid.CurrentCell != null) Enter(Cell(grid.CurrentCell.RowIndex, grid.CurrentCell.ColumnIndex), formulaBar.Text); };
