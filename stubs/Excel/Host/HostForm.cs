@@ -166,6 +166,7 @@ namespace ExcelHost
                     for (int r = 0; r < sel.Rows.Count; r++)
                         for (int c = 0; c < sel.Columns.Count; c++)
                             grid[first.Column - 1 + c, first.Row - 1 + r].Selected = true;
+                    formulaBar.Text = first.Formula;
                     syncing = false;
                 }
             }
