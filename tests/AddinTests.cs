@@ -3,6 +3,8 @@ using Xunit;
 
 namespace tests
 {
+    // In the server collection: Common.Instance creates the API, which loads sollaDor.config while the fixture writes it.
+    [Collection("server")]
     public class AddinTests
     {
         [Theory]
