@@ -196,7 +196,7 @@ namespace tests
             other.Login("bob@example.com", "bob-pass", false);
             var page = other.GetPageByName("Markets", "Rates");
             page.PullStatic();
-            page.Content[2, 1] = new Cell { Value = "6.01" };
+            page.Content[2, 1] = new Cell { Value = "6.01", Styles = page.Content[2, 1].Styles };
             Assert.True(page.PushStatic(page.Content).OK);
             Until(() => Text("C4") == "6.01");
 
