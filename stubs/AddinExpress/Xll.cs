@@ -248,7 +248,8 @@ namespace AddinExpress.MSO
     /// The RTD side of the host: starts a server by its ProgId on first use, connects each topic
     /// (one id per progId, calling cell and topic strings), and on UpdateNotify posts a refresh to
     /// the UI context: RefreshData from every server, then a recalculation of the cells whose
-    /// topics got new data and their dependents.
+    /// topics got new data and their dependents. A topic is disconnected, and forgotten, once its
+    /// cell no longer uses it: calculated without calling RTD with its strings, or its formula gone.
     /// </summary>
     internal class RtdHost : IRTDUpdateEvent
     {
@@ -257,9 +258,10 @@ namespace AddinExpress.MSO
         readonly Dictionary<string, int> _ids = new Dictionary<string, int>();
         readonly Dictionary<int, object> _values = new Dictionary<int, object>();
         readonly Dictionary<int, Excel.Range> _callers = new Dictionary<int, Excel.Range>();
+        readonly HashSet<int> _used = new HashSet<int>();   // topics called by the formulas being calculated
         int _nextId, _posted;
 
-        internal RtdHost(Excel.Application app) { _app = app; }
+        internal RtdHost(Excel.Application app) { _app = app; app.FormulasChanged += FormulasChanged; }
 
         internal object Get(string progId, string[] topics, Excel.Range caller)
         {
@@ -280,7 +282,27 @@ namespace AddinExpress.MSO
                 object v = server.ConnectData(id, ref strings, ref newValues);
                 if (newValues) _values[id] = v;
             }
+            if (caller != null) _used.Add(id);
             return _values.TryGetValue(id, out var value) ? value : null;
+        }
+
+        /// <summary>Disconnects the topics of the cells in target (null: all) whose formula is gone or, when calculated, did not use them.</summary>
+        void FormulasChanged(Excel.Range target, bool calculated)
+        {
+            foreach (var kv in _callers.Where(kv => kv.Value != null && (target == null || _app.Intersect(kv.Value, target) != null)).ToList())
+            {
+                var area = kv.Value.Rects[0];
+                var cell = kv.Value.Worksheet.Get(area.R1, area.C1, false);
+                bool used = _app.Workbooks.List.Contains(kv.Value.Worksheet.Parent) && cell?.Formula != null
+                    && (cell.Array ?? new Excel.Rect(area.R1, area.C1, area.R1, area.C1)).Equals(area) && (!calculated || _used.Remove(kv.Key));
+                if (used) continue;
+                string key = _ids.First(i => i.Value == kv.Key).Key;
+                _ids.Remove(key);
+                _callers.Remove(kv.Key);
+                _values.Remove(kv.Key);
+                _used.Remove(kv.Key);
+                _servers[key.Substring(0, key.IndexOf('\u0001'))].DisconnectData(kv.Key);
+            }
         }
 
         public void UpdateNotify()

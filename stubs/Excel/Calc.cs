@@ -135,6 +135,7 @@ namespace Microsoft.Office.Interop.Excel
                         v = i < a.GetLength(0) && j < a.GetLength(1) ? a[a.GetLowerBound(0) + i, a.GetLowerBound(1) + j] : ErrNA;
                     cells[i * area.Cols + j].Value = Norm(v);
                 }
+            app.FormulasChanged?.Invoke(new Range(ws, new List<Rect> { area }), true);
         }
 
         static object Norm(object v) => v is int || v is long || v is float || v is decimal || v is short ? Convert.ToDouble(v) : v;

@@ -43,6 +43,8 @@ namespace Microsoft.Office.Interop.Excel
         public event SheetRangeEventHandler SheetChange;
         public event SheetRangeEventHandler SheetSelectionChange;
         public event WorkbookBeforeCloseEventHandler WorkbookBeforeClose;
+        /// <summary>host: after a formula area is calculated (its range, true), after cells change (the range, false) and after a workbook closes (null, false).</summary>
+        internal Action<Range, bool> FormulasChanged;
 
         public Application() { Workbooks = new Workbooks(this); }
 
@@ -109,6 +111,7 @@ namespace Microsoft.Office.Interop.Excel
         internal void Changed(Range target)
         {
             if (EnableEvents) SheetChange?.Invoke(target.Worksheet, target);
+            FormulasChanged?.Invoke(target, false);
             Calc.MarkDirty(target, false);
             PostCalculate();
         }
@@ -210,6 +213,7 @@ namespace Microsoft.Office.Interop.Excel
         {
             if (!Application.BeforeClose(this)) return false;
             Application.Workbooks.List.Remove(this);
+            Application.FormulasChanged?.Invoke(null, false);
             if (Application.ActiveWorkbook == this) Application.ActiveWorkbook = Application.Workbooks.List.LastOrDefault();
             return true;
         }
