@@ -48,6 +48,7 @@ namespace tests
         public void PushedRangeReachesThePageAndALivePullAndIsPushedAgainOnChange()
         {
             Start();
+            Sheet.Range["B2"].Formula = "=iPushFusionLink(\"Rates\", \"Markets\", \"r\")";
             Sheet.Range["B2"].Value = "ABC";
             Sheet.Range["C2"].Value = 7;
             Sheet.Range["D1"].Value = true;
@@ -57,6 +58,7 @@ namespace tests
             pull.Range["B1:C1"].FormulaArray = "=iPullFusionDisplay(A1)";
             Until(() => Text(pull, "C1") == "7" && Server()[0, 1].Value == "7");
             Assert.DoesNotContain("ERROR", Text(Sheet, "A1"));
+            Assert.Null(Server()[0, 0].Link);   // B2's link went with its formula
 
             // Pushed once per change: the push status's recalculation and the pull's refreshes send nothing more.
             int seq = Server().SequenceNumber;
