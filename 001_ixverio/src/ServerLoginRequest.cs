@@ -61,7 +61,7 @@ namespace ixverio
 
                 request.ContentType = "application/x-www-form-urlencoded";
 
-                // Both values are percent-escaped so that '&' or '=' in a password cannot break
+                // The values are percent-escaped so that '&' or '=' in a password cannot break
                 // the form body.
                 string _postData = string.Format(Properties.Resources.IDS_OATH_CONTENT, Uri.EscapeDataString(API.Username), 
                                                  Uri.EscapeDataString(API.Password), Uri.EscapeDataString(API.Username));
