@@ -194,12 +194,7 @@ namespace ixverio
         {
             get
             {
-                Uri baseURL = new Uri(sollaDorConfig.Current.RestUrl);
-
-                // User info and fragment are dropped from the REST URL before the SSO path is
-                // appended.
-                return baseURL.GetComponents(UriComponents.Scheme | UriComponents.Host | UriComponents.Path | UriComponents.Query, UriFormat.UriEscaped)
-                    + Properties.Resources.IDS_URL_SSO_LOGIN;
+                return sollaDorConfig.Current.GetSSOLoginUrl();
             }
         }
 

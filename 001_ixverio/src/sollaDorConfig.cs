@@ -51,6 +51,9 @@ namespace ixverio
             return Uri.TryCreate(RestUrl, UriKind.Absolute, out uri) ? uri.Host : RestUrl;
         }
 
+        /// <summary>
+        /// User info and fragment are dropped from the REST URL before the SSO path is appended.
+        /// </summary>
         public string GetSSOLoginUrl()
         {
             return new Uri(RestUrl).GetComponents(UriComponents.Scheme | UriComponents.Host | UriComponents.Path | UriComponents.Query, UriFormat.UriEscaped)
