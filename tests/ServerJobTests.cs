@@ -15,16 +15,23 @@ namespace tests
     public class ServerFixture : IDisposable
     {
         public const int TokenLifetime = 3;
-        readonly Process _server;
+        readonly int _port;
+        Process _server;
 
         public ServerFixture()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            _port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            Start();
+            sollaDorConfig.Store(new sollaDorConfig { RestUrl = "http://127.0.0.1:" + _port + "/", PreviewUrl = "http://127.0.0.1:" + _port + "/", PushPullNewPage = true });
+        }
+
+        void Start()
+        {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ServerStandIn.exe");
-            string args = "--port " + port + " --token-lifetime " + TokenLifetime;
+            string args = "--port " + _port + " --token-lifetime " + TokenLifetime;
             bool mono = Type.GetType("Mono.Runtime") != null;
             _server = new Process { StartInfo = new ProcessStartInfo(mono ? "mono" : exe, mono ? "\"" + exe + "\" " + args : args) { UseShellExecute = false, RedirectStandardOutput = true } };
             var listening = new ManualResetEventSlim();
@@ -32,7 +39,14 @@ namespace tests
             _server.Start();
             _server.BeginOutputReadLine();
             Assert.True(listening.Wait(20000), "server stand-in did not start");
-            sollaDorConfig.Store(new sollaDorConfig { RestUrl = "http://127.0.0.1:" + port + "/", PreviewUrl = "http://127.0.0.1:" + port + "/", PushPullNewPage = true });
+        }
+
+        /// <summary>Stops the stand-in and starts it again on the same port.</summary>
+        public void Restart()
+        {
+            _server.Kill();
+            _server.WaitForExit();
+            Start();
         }
 
         public void Dispose() => _server.Kill();
@@ -44,6 +58,10 @@ namespace tests
     [Collection("server")]
     public class ServerJobTests
     {
+        readonly ServerFixture _server;
+
+        public ServerJobTests(ServerFixture server) => _server = server;
+
         static API New() => new API("tests", "tests-secret", "1.0.0");
 
         static API Login(string user, bool remember = false)
@@ -100,6 +118,7 @@ namespace tests
         public void SavedLoginWorksAfterRememberMeUntilLogout()
         {
             Login("ada", remember: true);
+            _server.Restart();
             var api = New();
             api.SavedLogin();
             Assert.True(api.LoggedIn);
