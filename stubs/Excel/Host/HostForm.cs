@@ -31,6 +31,10 @@ namespace ExcelHost
             grid.RowHeadersWidth = 50;
             grid.CellValueNeeded += (s, e) => e.Value = Cell(e.RowIndex, e.ColumnIndex).Text;
             grid.EditingControlShowing += (s, e) => e.Control.Text = editStart = Cell(grid.CurrentCell.RowIndex, grid.CurrentCell.ColumnIndex).Formula;
+            // A click selects and never edits, as in Excel (typing, F2 and the formula bar edit); it
+            // also takes back the keyboard focus that a closed dialog or menu left elsewhere.
+            grid.MouseDown += (s, e) => grid.Focus();
+            grid.CellBeginEdit += (s, e) => e.Cancel = MouseButtons != MouseButtons.None;
             // An unchanged edit writes nothing back: the add-in may have filled the cell meanwhile.
             grid.CellValuePushed += (s, e) => { if ((e.Value as string ?? "") != editStart) Enter(Cell(e.RowIndex, e.ColumnIndex), e.Value as string ?? ""); };
             grid.SelectionChanged += (s, e) => SelectFromGrid();
