@@ -41,6 +41,7 @@ namespace ixverio
         {
             log.InfoFormat("ServerCreatePageRequest.Execute: user:{0}", this.API.Username);
             bool rerun = false;
+            bool renewed = false;
             iPPStatus status = null;
             do
             {
@@ -76,9 +77,9 @@ namespace ixverio
                     }
                     else
                     {
-                        if (errorResponse.StatusCode == HttpStatusCode.Unauthorized && RenewAuth())
+                        if (errorResponse.StatusCode == HttpStatusCode.Unauthorized && !renewed && RenewAuth())
                         {
-                            rerun = true;
+                            rerun = renewed = true;
                         }
 
                         if (!rerun)
@@ -100,6 +101,7 @@ namespace ixverio
 
                             log.Error(status);
                         }
+                        errorResponse.Close();
                     }
                 }
                 catch (Exception)

@@ -48,6 +48,7 @@ namespace ixverio
             }
 
             bool rerun = false;
+            bool renewed = false;
             iPPStatus status = null;
 
             do
@@ -110,17 +111,18 @@ namespace ixverio
                         status = new iPPStatus(errorResponse.StatusCode, this.API.LoggedIn);
                         if (errorResponse.StatusCode == HttpStatusCode.Unauthorized)
                         {
-                            // Renewal is attempted on each 401. The request is repeated only after
-                            // a successful renewal; otherwise this returns 401 at once without
+                            // Renewal is attempted on the first 401. The request is repeated only
+                            // after a successful renewal; otherwise this returns 401 at once without
                             // updating push status.
-                            if (!rerun)
+                            if (!renewed)
                             {
                                 if (RenewAuth())
                                 {
-                                    rerun = true;
+                                    rerun = renewed = true;
                                 }
                                 else
                                 {
+                                    errorResponse.Close();
                                     return new iPPStatus(HttpStatusCode.Unauthorized, this.API.LoggedIn);
                                 }
                             }
@@ -162,6 +164,7 @@ namespace ixverio
                         {
                             log.Error(status);
                         }
+                        errorResponse.Close();
                     }
                 }
                 catch (Exception e)

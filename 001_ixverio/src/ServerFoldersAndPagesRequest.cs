@@ -33,6 +33,7 @@ namespace ixverio
         {
             log.InfoFormat("ServerFoldersAndPagesRequest.Execute: user:{0}", API.Username);
             bool retry = true;
+            bool renewed = false;
             iPPStatus status = null;
             while (retry)
             {
@@ -57,30 +58,30 @@ namespace ixverio
 
                     if (resp != null)
                     {
-                        // A 401 is retried once RenewAuth succeeds. If renewal keeps succeeding
-                        // but the server keeps returning 401, the loop does not end.
-                        if (resp.StatusCode == HttpStatusCode.Unauthorized && RenewAuth())
+                        // A 401 is retried once after RenewAuth succeeds; a second 401 is reported.
+                        if (resp.StatusCode == HttpStatusCode.Unauthorized && !renewed && RenewAuth())
                         {
-                            retry = true;
+                            retry = renewed = true;
                         }
 
                         if (!retry)
                         {
-                            status = new iPPStatus(resp.StatusCode, false, GetCustomErrorMessage(resp));
+                            status = new iPPStatus(resp.StatusCode, API.LoggedIn, GetCustomErrorMessage(resp));
                             log.Error(status);
                         }
+                        resp.Close();
                     }
                     else
                     {
                         // A WebException with no response, such as a DNS or connection failure, is
                         // reported as a failed login.
-                        status = new iPPStatus(HttpStatusCode.Unauthorized, false, "Login failed");
+                        status = new iPPStatus(HttpStatusCode.Unauthorized, API.LoggedIn, "Login failed");
                     }
                 }
                 catch (Exception ex)
                 {
                     log.Error(ex);
-                    status = new iPPStatus(default(HttpStatusCode), false, null);
+                    status = new iPPStatus(default(HttpStatusCode), API.LoggedIn, null);
                     log.Error(status);
                 }
             }

@@ -34,6 +34,7 @@ namespace ixverio
         {
             log.InfoFormat("ServerFoldersRequest.Execute: user:{0}", API.Username);
             bool retry = true;
+            bool renewed = false;
             iPPStatus status = null;
             while (retry)
             {
@@ -105,23 +106,24 @@ namespace ixverio
                     // receive null.
                     if (resp != null)
                     {
-                        if (resp.StatusCode == HttpStatusCode.Unauthorized && RenewAuth())
+                        if (resp.StatusCode == HttpStatusCode.Unauthorized && !renewed && RenewAuth())
                         {
-                            retry = true;
+                            retry = renewed = true;
                         }
 
                         if (!retry)
                         {
                             // Unlike the other requests, no server error message is attached here.
-                            status = new iPPStatus(resp.StatusCode, false, null);
+                            status = new iPPStatus(resp.StatusCode, API.LoggedIn, null);
                             log.Error(status);
                         }
+                        resp.Close();
                     }
                 }
                 catch (Exception ex)
                 {
                     log.Error(ex);
-                    status = new iPPStatus(default(HttpStatusCode), false, null);
+                    status = new iPPStatus(default(HttpStatusCode), API.LoggedIn, null);
                     log.Error(status);
                 }
             }

@@ -32,8 +32,9 @@ namespace ixverio
             iPPStatus status=null;
             try
             {
-                // The response is never closed, and its body is not read.
+                // The body is not read; closing the response releases the connection.
                 var response = CreateWebRequest().GetResponse();
+                response.Close();
                 status=new iPPStatus(HttpStatusCode.OK, true, null);
             }
             catch (WebException ex)

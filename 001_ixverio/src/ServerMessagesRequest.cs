@@ -30,6 +30,7 @@ namespace ixverio
             log.InfoFormat("ServerMessagesRequest.Execute: user:{0}", API.Username);
 
             bool retry = true;
+            bool renewed = false;
             iPPStatus status = null;
             while (retry)
             {
@@ -58,22 +59,23 @@ namespace ixverio
                     // A network failure with no response leaves status null.
                     if (resp != null)
                     {
-                        if (resp.StatusCode == HttpStatusCode.Unauthorized && RenewAuth())
+                        if (resp.StatusCode == HttpStatusCode.Unauthorized && !renewed && RenewAuth())
                         {
-                            retry = true;
+                            retry = renewed = true;
                         }
 
                         if (!retry)
                         {
-                            status = new iPPStatus(resp.StatusCode, false, GetCustomErrorMessage(resp));
+                            status = new iPPStatus(resp.StatusCode, API.LoggedIn, GetCustomErrorMessage(resp));
                             log.Error(status);
                         }
+                        resp.Close();
                     }
                 }
                 catch (Exception ex)
                 {
                     log.Error(ex);
-                    status = new iPPStatus(default(HttpStatusCode), false, null);
+                    status = new iPPStatus(default(HttpStatusCode), API.LoggedIn, null);
                     log.Error(status);
                 }
             }

@@ -34,6 +34,7 @@ namespace ixverio
         public override iPPStatus Execute()
         {
             bool retry = true;
+            bool renewed = false;
             iPPStatus status=null;
             while (retry)
             {
@@ -106,22 +107,23 @@ namespace ixverio
                     // A WebException without a response leaves status null.
                     if (resp != null)
                     {
-                        if (resp.StatusCode == HttpStatusCode.Unauthorized && RenewAuth())
+                        if (resp.StatusCode == HttpStatusCode.Unauthorized && !renewed && RenewAuth())
                         {
-                            retry = true;
+                            retry = renewed = true;
                         }
 
                         if (!retry)
                         {
-                            status = new iPPStatus(resp.StatusCode, false, GetCustomErrorMessage(resp));
+                            status = new iPPStatus(resp.StatusCode, API.LoggedIn, GetCustomErrorMessage(resp));
                             log.Error(status);
                         }
+                        resp.Close();
                     }
                 }
                 catch (Exception ex)
                 {
                     log.Error(ex);
-                    status = new iPPStatus(default(HttpStatusCode), false, null);
+                    status = new iPPStatus(default(HttpStatusCode), API.LoggedIn, null);
                     log.Error(status);
                 }
             }

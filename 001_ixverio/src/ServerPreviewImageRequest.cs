@@ -44,10 +44,11 @@ namespace ixverio
                 var response = request.GetResponse();
 
                 using (Stream stream = response.GetResponseStream())
+                using (System.Drawing.Image image = System.Drawing.Image.FromStream(stream))
                 {
-                    // GDI+ needs the stream to stay open for the Image's lifetime; here it is
-                    // disposed right after FromStream.
-                    PreviewImage = System.Drawing.Image.FromStream(stream);
+                    // GDI+ needs the stream to stay open for the Image's lifetime, so the image
+                    // kept is a copy that does not depend on the stream.
+                    PreviewImage = new System.Drawing.Bitmap(image);
                 }
                 response.Close();
 
@@ -56,7 +57,7 @@ namespace ixverio
             catch (Exception ex)
             {
                 log.Error(ex);
-                status = new iPPStatus(default(HttpStatusCode), false, null);
+                status = new iPPStatus(default(HttpStatusCode), API.LoggedIn, null);
                 log.Error(status);
             }
 

@@ -45,6 +45,7 @@ namespace ixverio
             }
 
             bool retry = true;
+            bool renewed = false;
             iPPStatus status = null;
             while (retry)
             {
@@ -83,18 +84,18 @@ namespace ixverio
                     HttpWebResponse resp = (HttpWebResponse)webEx.Response;
                     if (resp != null)
                     {
-                        // retry is always false at this point because it was reset at the top of
-                        // the loop, so 401 renewal can repeat on every pass.
-                        if (resp.StatusCode == HttpStatusCode.Unauthorized && retry == false)
+                        // The token is renewed once; a second 401 is reported like any other error.
+                        if (resp.StatusCode == HttpStatusCode.Unauthorized && !renewed)
                         {
                             if (RenewAuth())
                             {
-                                retry = true;
+                                retry = renewed = true;
                             }
                             else
                             {
                                 // Returning here skips setting the LastPull* fields and skips
                                 // OnNewContent.
+                                resp.Close();
                                 return new iPPStatus(HttpStatusCode.Unauthorized, API.LoggedIn);
                             }
                         }
@@ -108,11 +109,10 @@ namespace ixverio
                                 _page.Content = new Content(0,0);
                             }
                             status = new iPPStatus(resp.StatusCode, API.LoggedIn, GetCustomErrorMessage(resp));
-                            // On a response error, OnNewContent is raised here and again at 852,
-                            // so listeners see it twice.
-                            _page.OnNewContent(status);
+                            // OnNewContent is raised once, below.
                             _page.ForceRefresh();
                         }
+                        resp.Close();
                     }
                     else
                     {

@@ -48,6 +48,7 @@ namespace ixverio
             }
 
             bool retry = true;
+            bool renewed = false;
             iPPStatus status = null;
             while (retry)
             {
@@ -100,20 +101,20 @@ namespace ixverio
                     {
                         status = new iPPStatus(resp.StatusCode, API.LoggedIn);
 
-                        // retry is reset to false at the top of each pass, so this check always
-                        // passes and renewal can repeat.
+                        // The token is renewed once; a second 401 is reported as it is.
                         if (resp.StatusCode == HttpStatusCode.Unauthorized)
                         {
-                            if (!retry)
+                            if (!renewed)
                             {
                                 if (RenewAuth())
                                 {
-                                    retry = true;
+                                    retry = renewed = true;
                                 }
                                 else
                                 {
                                     // This early return bypasses the LastPush* bookkeeping at the
                                     // end.
+                                    resp.Close();
                                     return new iPPStatus(HttpStatusCode.Unauthorized, API.LoggedIn);
                                 }
                             }
@@ -163,6 +164,7 @@ namespace ixverio
                         {
                             log.Error(status);
                         }
+                        resp.Close();
                     }
                 }
                 catch (Exception ex)

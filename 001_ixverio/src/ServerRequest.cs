@@ -116,11 +116,12 @@ namespace ixverio
 
         protected static string GetJson(WebResponse response)
         {
-            StreamReader readStream = new StreamReader(response.GetResponseStream());
-            var json = readStream.ReadToEnd();
-            readStream.Close();
-
-            return json;
+            // Closing the reader closes the response stream, which releases the connection even
+            // when reading fails.
+            using (StreamReader readStream = new StreamReader(response.GetResponseStream()))
+            {
+                return readStream.ReadToEnd();
+            }
         }
 
         /// <summary>

@@ -25,6 +25,7 @@ namespace ixverio
             log.InfoFormat("ServerUserInfoRequest.Execute: user:{0}", API.Username);
 
             bool bRetry = true;
+            bool renewed = false;
             iPPStatus stat = null;
 
             while (bRetry)
@@ -54,28 +55,29 @@ namespace ixverio
                     {
                         // Renewal is tried only for 401. Every other status is reported as it is,
                         // with the server's custom_message if one exists.
-                        if (httpWebResponse.StatusCode == HttpStatusCode.Unauthorized && RenewAuth())
+                        if (httpWebResponse.StatusCode == HttpStatusCode.Unauthorized && !renewed && RenewAuth())
                         {
-                            bRetry = true;
+                            bRetry = renewed = true;
                         }
 
                         if (!bRetry)
                         {
-                            stat = new iPPStatus(httpWebResponse.StatusCode, false, GetCustomErrorMessage(httpWebResponse));
+                            stat = new iPPStatus(httpWebResponse.StatusCode, API.LoggedIn, GetCustomErrorMessage(httpWebResponse));
                             log.Error(stat);
                         }
+                        httpWebResponse.Close();
 
                     }
                     else
                     {
-                        stat = new iPPStatus(HttpStatusCode.BadGateway, false, "Failed to get user details");
+                        stat = new iPPStatus(HttpStatusCode.BadGateway, API.LoggedIn, "Failed to get user details");
                         log.Error(stat);
                     }
                 }
                 catch (Exception ex)
                 {
                     log.Error(ex);
-                    stat = new iPPStatus(0, false, null);
+                    stat = new iPPStatus(0, API.LoggedIn, null);
                     log.Error(stat);
                 }
             }
