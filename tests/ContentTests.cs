@@ -52,6 +52,28 @@ namespace tests
         }
 
         [Fact]
+        public void NewCellsAreSeparateDeltasOnlyGrowTheGridAndEqualsReadsTheResizedCells()
+        {
+            var content = new Content(2, 3) { Page = JsonConvert.DeserializeObject<Page>("{}") };
+            content[0, 0].Value = "a";
+            Assert.Null(content[1, 2].Value);
+
+            var deltas = new DeltaContent();
+            deltas.AddOrUpdate(new CellRef { Row = 3, Col = 0, Cell = new Cell { Value = "d" } });
+            content.ApplyDeltas(deltas);
+            Assert.Equal(new[] { 4, 3 }, new[] { content.Rows, content.Cols });
+            Assert.Equal("a", content[0, 0].Value);
+
+            content.Serialize();
+            content.Rows = 5;
+            var other = new Content(5, 3);
+            other[0, 0] = content[0, 0];
+            other[3, 0] = content[3, 0];
+            other[4, 0] = new Cell { Value = "z" };
+            Assert.False(content.Equals(other));
+        }
+
+        [Fact]
         public void EncryptedJsonOpensOnlyWithTheFolderKey()
         {
             var folder = JsonConvert.DeserializeObject<Folder>("{\"name\":\"KeyTest\"}");

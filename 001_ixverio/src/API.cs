@@ -56,10 +56,10 @@ namespace ixverio
             //Configure logging
             XmlConfigurator.ConfigureAndWatch(new FileInfo(sollaDorConfig.RWFolderPath + "ixverio.logconfig"));
 
-            // mutexid is built but the named mutex uses the resource id alone, so the mutex is
-            // shared across users of the machine.
+            // One mutex per user of the machine; a backslash (DOMAIN\user) is not allowed in a
+            // mutex name.
             string mutexid = ixverio.Properties.Resources.IDS_SYNC_MUTEX_ID + WindowsIdentity.GetCurrent().Name;
-            _renewLock = new Mutex(false, ixverio.Properties.Resources.IDS_SYNC_MUTEX_ID);
+            _renewLock = new Mutex(false, mutexid.Replace('\\', '_'));
         }
 
 
@@ -469,9 +469,9 @@ namespace ixverio
             newAccessToken = "";
             if (LoggedIn == false)
                 return false;
-            // The wait is limited to 5 seconds and its result is ignored, so a timeout still goes
-            // on to ReleaseMutex.
-            _renewLock.WaitOne(5000);
+            // The wait is limited to 5 seconds; after a timeout the mutex is not owned, so it is
+            // not released.
+            bool owned = _renewLock.WaitOne(5000);
             try
             {
                 if (apiLoginStore != null)
@@ -515,7 +515,8 @@ namespace ixverio
             }
             finally
             {
-                _renewLock.ReleaseMutex();
+                if (owned)
+                    _renewLock.ReleaseMutex();
             }
         }
         
@@ -860,9 +861,9 @@ namespace ixverio
             {
                 for (int j = 0; j < cells.GetLength(1); j++)
                 {
-                    // Every new cell points to the same Default instance, so changing one of them
-                    // through the shared reference changes them all.
-                    cells[i, j] = Default;
+                    // Every new cell is a copy of Default, so changing one of them leaves the
+                    // others alone.
+                    cells[i, j] = Default.CreateCopy();
                 }
             }
             return cells;
@@ -1290,10 +1291,9 @@ namespace ixverio
                 {
                     return false;
                 }
-                // The loop bounds come from the delta grid, which is built from Cells, so its size
-                // matches Cells unless the cache is stale.
-                long rows = CellsWithDeltaStyles.GetLength(0);
-                long cols = CellsWithDeltaStyles.GetLength(1);
+                // The loop bounds come from Cells, whose sizes were compared above.
+                long rows = Cells.GetLength(0);
+                long cols = Cells.GetLength(1);
                 for (long i = 0; i < rows; i++)
                 {
                     for (long j = 0; j < cols; j++)
@@ -1315,9 +1315,9 @@ namespace ixverio
             // Check if resize is needed.
             if (deltas.MaxRow + 1 > Rows || deltas.MaxCol + 1 > Cols)
             {
-                // Growing only, to MaxRow+1 by MaxCol+1, can shrink the other axis. Example: a
-                // 10x10 grid with deltas up to row 12, col 3 becomes 13x4.
-                ResizeCells(ref _cells, deltas.MaxRow + 1, deltas.MaxCol + 1);
+                // Growing only: an axis the deltas stay within keeps its size. Example: a 10x10
+                // grid with deltas up to row 12, col 3 becomes 13x10.
+                ResizeCells(ref _cells, Math.Max(Rows, deltas.MaxRow + 1), Math.Max(Cols, deltas.MaxCol + 1));
             }
 
             foreach (CellRef cellRef in deltas.ToList())
@@ -1326,6 +1326,7 @@ namespace ixverio
                 // the delta share it.
                 Cells[cellRef.Row, cellRef.Col] = cellRef.Cell;
             }
+            CellsWithDeltaStyles = null;//the delta styles are rebuilt from the changed cells
         }
 
         [Newtonsoft.Json.JsonIgnore]

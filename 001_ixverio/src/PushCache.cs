@@ -61,6 +61,9 @@ namespace ixverio
                     }
                 }
             }
+            // The thread is the last user of the wait handles, so it releases them as it ends.
+            _stopThread.Dispose();
+            _sendUpdate.Dispose();
         }
 
         private void PushDeltaContent(DeltaContent deltaToPush, Action<iPPStatus, Page> pushCallback)
@@ -156,8 +159,8 @@ namespace ixverio
         }
 
         /// <summary>
-        /// Requeues a throttled push only if nothing newer has arrived meanwhile, so a retry never
-        /// overwrites newer content.
+        /// Requeues a throttled push only if no newer content has arrived meanwhile, so a retry never
+        /// overwrites newer content; deltas queued meanwhile are applied onto it.
         /// </summary>
         private void PushNextIfNonePending(Content newContent, Action<iPPStatus, Page> callBack)
         {
@@ -165,6 +168,11 @@ namespace ixverio
             {
                 if (_nextPush == null)
                 {
+                    if (_deltas != null)
+                    {
+                        newContent.ApplyDeltas(_deltas);
+                        _deltas = null;
+                    }
                     _nextPush = newContent;
                     _nextPushCallback = callBack;
 
@@ -262,8 +270,8 @@ namespace ixverio
         {
             if (disposing)
             {
-                _stopThread.Dispose();
-                _sendUpdate.Dispose();
+                // Ends the thread, which releases the wait handles.
+                _stopThread.Set();
             }
         }
     }
