@@ -246,6 +246,7 @@ namespace ixverio
             if (_pull != null)
             {
                 _pull.Stop();
+                _pull.Dispose();
                 _pull = null;
             }
         }
@@ -321,8 +322,8 @@ namespace ixverio
 		}
 
         /// <summary>
-        /// A null or empty item means the last-updated time. An unknown item yields null data while
-        /// still returning true.
+        /// A null or empty item means the last-updated time. An unknown item yields null data and
+        /// returns false.
         /// </summary>
         public bool GetMetaData(string item, out Object data)
         {
@@ -340,6 +341,7 @@ namespace ixverio
             }
 
             data = null;
+            found = false;
             return found;
         }
 

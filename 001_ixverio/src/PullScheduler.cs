@@ -45,7 +45,7 @@ namespace ixverio
         /// The pull runs before the first wait, so starting gives immediate content. While updates
         /// are paused, the loop keeps waking without pulling.
         /// </summary>
-        private void ThreadFunc()
+        private void ThreadFunc(object waitHandles)
         {
             bool run = true;
             do 
@@ -58,17 +58,22 @@ namespace ixverio
 
                 // Interval is in seconds. Index 0 is the stop event; index 1 is a timeout change,
                 // which just loops and pulls again at once.
-                if (WaitHandle.WaitAny(new WaitHandle[] { _stopThread, _timeoutChanged }, Interval * 1000) == 0)
+                if (WaitHandle.WaitAny((WaitHandle[])waitHandles, Interval * 1000) == 0)
                 {
                     run = false;
                 }
             }
             while (run);
+            // Stop handed the wait handles over to this thread, which releases them as it ends.
+            foreach (WaitHandle waitHandle in (WaitHandle[])waitHandles)
+            {
+                waitHandle.Dispose();
+            }
         }
 
         /// <summary>
-        /// Restarting signals the old thread to stop. Because the stop event auto-resets, it will
-        /// be consumed by only one waiting thread.
+        /// Restarting signals the old thread to stop. The old thread keeps its own stop event, so
+        /// the new thread cannot consume that signal.
         /// </summary>
         internal void Start()
         {
@@ -79,7 +84,7 @@ namespace ixverio
 
             _thread = new Thread(ThreadFunc);
             _thread.IsBackground = true;
-            _thread.Start();
+            _thread.Start(new WaitHandle[] { _stopThread, _timeoutChanged });
         }
 
         internal void Stop()
@@ -88,6 +93,9 @@ namespace ixverio
             {
                 _stopThread.Set();
                 _thread = null;
+                // The stopped thread keeps and releases its events; a later thread gets new ones.
+                _stopThread = new AutoResetEvent(false);
+                _timeoutChanged = new AutoResetEvent(false);
             }
         }
 
@@ -101,6 +109,7 @@ namespace ixverio
         {
             if (disposing)
             {
+                Stop();
                 _stopThread.Dispose();
                 _timeoutChanged.Dispose();
             }
