@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -7,6 +8,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using ixverio;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace tests
@@ -50,6 +52,50 @@ namespace tests
         }
 
         public void Dispose() => _server.Kill();
+    }
+
+    /// <summary>A second local server: it renews tokens and answers every other call with Answer's status; the library talks to it while Use runs.</summary>
+    public class ScriptedServer
+    {
+        readonly HttpListener _listener = new HttpListener();
+        readonly string _url;
+        public readonly List<string> Calls = new List<string>();
+        public Func<string, int> Answer = call => 401;
+
+        public ScriptedServer()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            _url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            _listener.Prefixes.Add(_url);
+            _listener.Start();
+            new Thread(() =>
+            {
+                while (_listener.IsListening)
+                {
+                    var context = _listener.GetContext();
+                    string call = context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath + " " + new StreamReader(context.Request.InputStream).ReadToEnd();
+                    bool token = call.Contains("oauth2/token");
+                    if (!token) lock (Calls) Calls.Add(call);
+                    context.Response.StatusCode = token ? 200 : Answer(call);
+                    context.Response.Headers["X-Throttle-Wait-Seconds"] = "0";
+                    var body = System.Text.Encoding.UTF8.GetBytes(token ? "{\"access_token\":\"" + Guid.NewGuid() + "\",\"refresh_token\":\"r\"}" : "{}");
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public int Count(string path) { lock (Calls) return Calls.Count(c => c.Contains(path)); }
+
+        public void Use(Action calls)
+        {
+            string restUrl = sollaDorConfig.Current.RestUrl;
+            sollaDorConfig.Current.RestUrl = _url;
+            try { calls(); }
+            finally { sollaDorConfig.Current.RestUrl = restUrl; }
+        }
     }
 
     [CollectionDefinition("server")]
@@ -193,6 +239,59 @@ namespace tests
         }
 
         [Fact]
+        public void ARenewedTokenRefusedAgainIsReportedAfterOneRetry()
+        {
+            var api = Login("ada");
+            var page = api.GetPageByName("Markets", "Stocks");
+            int updates = 0;
+            page.Updates += (s, e) => updates++;
+            var server = new ScriptedServer();
+            server.Use(() =>
+            {
+                var refresh = Task.Run(() => api.RefreshServerInfo());
+                Assert.True(refresh.Wait(10000));
+                Assert.Equal(ixverio.Properties.Resources.IDS_ERROR_AUTHORIZATION_FAIL, refresh.Result.ToString());
+                Assert.True(Task.Run(() => page.PullStatic()).Wait(10000));
+                Assert.True(Task.Run(() => page.PushStatic(Row("x"))).Wait(10000));
+                var deltas = new DeltaContent();
+                deltas.AddOrUpdate(new CellRef { Row = 0, Col = 0, Cell = new Cell { Value = "y" } });
+                Assert.Equal(HttpStatusCode.Unauthorized, Wait(done => page.PushDelta(deltas, done)).Code);
+            });
+            Assert.Equal(new[] { 2, 2, 2, 2 }, new[] { "api/user/", "api/pull/", "api/push/", "api/delta_push/" }.Select(server.Count));
+            Assert.Equal(1, updates);
+        }
+
+        [Fact]
+        public void AThrottledPushIsSentAgainWithTheDeltasQueuedMeanwhile()
+        {
+            var page = Login("ada").GetPageByName("Markets", "Stocks");
+            var server = new ScriptedServer();
+            var first = new ManualResetEventSlim();
+            var release = new ManualResetEventSlim();
+            server.Answer = call =>
+            {
+                if (server.Count("api/push/") > 1) return 200;
+                first.Set();
+                release.Wait(10000);
+                return 429;
+            };
+            server.Use(() =>
+            {
+                var done = new TaskCompletionSource<iPPStatus>();
+                page.Push(Row("p1", "p2", "p3"), (status, p) => done.TrySetResult(status));
+                Assert.True(first.Wait(10000));
+                var deltas = new DeltaContent();
+                deltas.AddOrUpdate(new CellRef { Row = 2, Col = 0, Cell = new Cell { Value = "d9" } });
+                page.PushDelta(deltas, (status, p) => done.TrySetResult(status));
+                release.Set();
+                Assert.True(done.Task.Wait(10000));
+                Assert.True(done.Task.Result.OK);
+            });
+            var sent = JObject.Parse(server.Calls.Last().Split(new[] { ' ' }, 3)[2])["content"];
+            Assert.Equal(new[] { "p1", "p2", "p3", "d9" }, new[] { sent[0][0], sent[0][1], sent[0][2], sent[2][0] }.Select(c => (string)c["value"]));
+        }
+
+        [Fact]
         public void CreatePageAddsItOrReportsTheServersRefusal()
         {
             var api = Login("ada");
@@ -228,7 +327,18 @@ namespace tests
             Assert.True(arrived.WaitOne(10000));
             Assert.Contains(api.Messages, m => m.Id == 1 && m.Title == "Welcome");
 
-            api.HideMessage(api.Messages.First(m => m.Id == 1));
+            string config = Path.Combine(sollaDorConfig.RWFolderPath, "sollaDor.config");
+            File.Move(config, config + ".moved");
+            Directory.CreateDirectory(config); // the settings cannot be saved, and stay in use
+            try
+            {
+                api.HideMessage(api.Messages.First(m => m.Id == 1));
+            }
+            finally
+            {
+                Directory.Delete(config);
+                File.Move(config + ".moved", config);
+            }
             Assert.DoesNotContain(api.Messages, m => m.Id == 1);
             api.CheckForMessages();
             Assert.True(arrived.WaitOne(10000));
@@ -247,6 +357,28 @@ namespace tests
             Assert.True(page.PushStatic(Row("top", "secret")).OK);
             Assert.True(page.PullStatic().OK);
             Assert.Equal("secret", page.Content[0, 1].Value);
+        }
+
+        [Fact]
+        public void AnUnreadableKeysFileIsKeptAsideAndAFailedSaveIsReported()
+        {
+            string keys = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Markets.keys");
+            File.WriteAllText(keys, "not a keys file");
+            try
+            {
+                var markets = Login("ada").GetFolderByName("Markets");
+                Assert.Empty(markets.Keys);
+                Assert.Equal("not a keys file", File.ReadAllText(keys + ".unreadable"));
+                File.Delete(keys);
+                Directory.CreateDirectory(keys);
+                Assert.ThrowsAny<Exception>(() => markets.Keys.Add(new EncryptionKey("k", "p")));
+            }
+            finally
+            {
+                if (Directory.Exists(keys)) Directory.Delete(keys);
+                File.Delete(keys);
+                File.Delete(keys + ".unreadable");
+            }
         }
     }
 }

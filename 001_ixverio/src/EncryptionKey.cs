@@ -138,6 +138,7 @@ namespace ixverio
 	        catch (Exception ex)
 	        {
                 log.Info(ex.Message);
+                throw;
 	        }
         }
 
@@ -164,6 +165,10 @@ namespace ixverio
 	        catch (Exception ex)
 	        {
                 log.Info(ex.Message);
+                // A keys file that cannot be read is kept aside, so saving the new empty store
+                // does not overwrite its keys.
+                if (File.Exists(FilePath(folder)))
+                    File.Copy(FilePath(folder), FilePath(folder) + ".unreadable", true);
                 store = new EncryptionKeyStore();
                 store.Folder = folder;
 	        }

@@ -124,7 +124,8 @@ namespace ixverio
             }
             catch (Exception Err)
             {
-                Current = new sollaDorConfig();
+                // The settings stay in use for this session even though they were not saved.
+                Current = newConfig;
                 log.Error(Err);
             }
         }
@@ -145,6 +146,7 @@ namespace ixverio
                     FileStream stream = File.OpenRead(filePath);
                     System.Xml.XmlReaderSettings settings = new XmlReaderSettings();
                     settings.XmlResolver = null;
+                    settings.CloseInput = true;
 
                     using (XmlReader reader = XmlReader.Create(stream, settings))
                     {
