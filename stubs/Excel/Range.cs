@@ -322,7 +322,8 @@ namespace Microsoft.Office.Interop.Excel
         internal CellFormat(Range r, Func<IEnumerable<XCell>> cells) { _r = r; _cells = cells; }
         internal XCell Read => _r.Cell() ?? new XCell();
         internal void Write(Action<XCell> set) { foreach (var x in _cells()) set(x); }
-        internal static int Ole(object color) => color is System.Drawing.Color c ? System.Drawing.ColorTranslator.ToOle(c) : color is XlColorIndex ? 0 : Convert.ToInt32(color);
+        /// <summary>As in Excel, a colour is an OLE colour number: a Color struct or a colour index constant is refused.</summary>
+        internal static int Ole(object color) => color is System.Drawing.Color || color is XlColorIndex ? throw new ArgumentException("Type mismatch: not an OLE colour number") : Convert.ToInt32(color);
     }
 
     public class Font : CellFormat
@@ -357,6 +358,8 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic LineStyle { get => Read.Borders[_side].LineStyle; set => Write(x => x.Borders[_side].LineStyle = (XlLineStyle)value); }
         public dynamic Weight { get => Read.Borders[_side].Weight; set => Write(x => x.Borders[_side].Weight = (XlBorderWeight)value); }
         public dynamic Color { get => (double)Read.Borders[_side].Color; set => Write(x => x.Borders[_side].Color = Ole(value)); }
+        /// <summary>Only xlColorIndexAutomatic is held here; an automatic border is black.</summary>
+        public dynamic ColorIndex { set => Write(x => x.Borders[_side].Color = (XlColorIndex)value == XlColorIndex.xlColorIndexAutomatic ? 0 : throw new NotSupportedException("colour index")); }
     }
 
     /// <summary>The formats as shown. No format conditions are ever added here, so they equal the cell's own.</summary>
