@@ -154,10 +154,23 @@ namespace tests
         public void ManualPullFillsTheSelectionAfterConfirmingOrANewWorksheet()
         {
             Start(true);
+            // The page's C2 gets a bottom border of no colour (automatic), C3 a fill, a font colour and a bottom border colour.
+            var page = Api.GetPageByName("Markets", "Rates");
+            page.PullStatic();
+            Cell c2 = page.Content[0, 1], c3 = page.Content[1, 1];
+            page.Content[0, 1] = new Cell { Value = c2.Value, Styles = new Dictionary<string, string>(c2.Styles) { ["bbs"] = "solid" } };
+            page.Content[1, 1] = new Cell { Value = c3.Value, FormattedValue = c3.FormattedValue, Styles = new Dictionary<string, string>(c3.Styles) { ["bbs"] = "solid", ["background-color"] = "FF0000", ["color"] = "0000FF", ["bbc"] = "00FF00" } };
+            Assert.True(page.PushStatic(page.Content).OK);
             Sheet.Range["B2"].Select();
-            Assert.Equal(Res.IPP_XLL_WARN_CELL_OVERWRITE, Assert.Single(Modal(() => Ribbon("Manual").DoClick(), Choose(false))));
+            try { Assert.Equal(Res.IPP_XLL_WARN_CELL_OVERWRITE, Assert.Single(Modal(() => Ribbon("Manual").DoClick(), Choose(false)))); }
+            finally { page.Content[0, 1] = c2; page.Content[1, 1] = c3; page.PushStatic(page.Content); }
             Assert.Equal("Tenor", Text("B2"));
             Assert.Equal("3M", Text("B4"));
+            var bottom = Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeBottom;
+            Assert.Equal(0, (int)Sheet.Range["C2"].Borders[bottom].Color);
+            Assert.Equal(0x0000FF, (int)Sheet.Range["C3"].Interior.Color);   // OLE colours are BGR
+            Assert.Equal(0xFF0000, (int)Sheet.Range["C3"].Font.Color);
+            Assert.Equal(0x00FF00, (int)Sheet.Range["C3"].Borders[bottom].Color);
 
             Modal(() => Ribbon("Manual").DoClick(), Choose(true));
             Assert.Equal(2, Loader.App.ActiveWorkbook.Worksheets.Count);

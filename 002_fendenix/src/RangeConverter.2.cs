@@ -101,7 +101,7 @@ namespace fendenix
                                     try
                                     {
                                         System.Drawing.Color c1 = ColorTranslator.FromHtml("#" + strValue);
-                                        currentCell.Interior.Color = c1;
+                                        currentCell.Interior.Color = ColorTranslator.ToOle(c1);
                                     }
                                     catch { }
                                 }
@@ -120,7 +120,7 @@ namespace fendenix
                             {
                                 try
                                 {
-                                    font.Color = ColorTranslator.FromHtml("#" + strValue);
+                                    font.Color = ColorTranslator.ToOle(ColorTranslator.FromHtml("#" + strValue));
                                 }
                                 catch { }
                             }

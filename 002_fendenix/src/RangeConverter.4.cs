@@ -253,19 +253,19 @@ namespace fendenix
                     }
                     if (newCellData.Styles.TryGetValue((side + "bc"), out string result3))
                     {
-                        // try convert result3 from "000000" or some such into a System.Drawing.Color
+                        // try convert result3 from "000000" or some such into an OLE colour number
                         try
                         {
                             // Colour strings are hex without the leading '#'. A value such as
                             // "none" that cannot be parsed is ignored, and the border keeps its
                             // existing colour.
-                            destCell.Borders[StringToExcelBorderSide(side)].Color = System.Drawing.ColorTranslator.FromHtml("#" + result3);
+                            destCell.Borders[StringToExcelBorderSide(side)].Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.ColorTranslator.FromHtml("#" + result3));
                         }
                         catch { }
                     }
                     else
                     {
-                        destCell.Borders[StringToExcelBorderSide(side)].Color = XlColorIndex.xlColorIndexAutomatic;
+                        destCell.Borders[StringToExcelBorderSide(side)].ColorIndex = XlColorIndex.xlColorIndexAutomatic;
                     }
                 }
 
