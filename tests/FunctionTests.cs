@@ -102,6 +102,12 @@ namespace tests
             string first = Text(Sheet, "A1");
             Assert.Matches(@"^\d\d:\d\d:\d\d$", first);
             Until(() => Text(Sheet, "A1") != first);
+
+            // A cell's RTD call with the interval alone gets the time as text.
+            Array topics = new[] { "1" };
+            bool newValues = true;
+            using (var server = new iPullTimeRtdServer())
+                Assert.Matches(@"^\d\d:\d\d:\d\d$", Convert.ToString(server.ConnectData(1, ref topics, ref newValues)));
         }
 
         [Fact]

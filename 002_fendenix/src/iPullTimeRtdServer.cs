@@ -101,7 +101,7 @@ namespace fendenix {
                 interval = 10;
             }
             bool text;
-            if(!Boolean.TryParse(Strings.GetValue(1) as string, out text)) {
+            if(Strings.Length < 2 || !Boolean.TryParse(Strings.GetValue(1) as string, out text)) {
                 // A missing or unparsable flag defaults to text output.
                 text = true;
             }
