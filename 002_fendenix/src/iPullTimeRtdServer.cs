@@ -162,6 +162,9 @@ namespace fendenix {
         }
 
         protected override void Dispose(bool disposing) {
+            if(disposing) {
+                _timer.Dispose();
+            }
             if(disposing && (components != null)) {
                 components.Dispose();
             }
