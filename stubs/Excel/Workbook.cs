@@ -317,7 +317,8 @@ namespace Microsoft.Office.Interop.Excel
     {
         internal readonly List<CustomProperty> List = new List<CustomProperty>();
         public int Count => List.Count;
-        public IEnumerator GetEnumerator() => List.ToList().GetEnumerator();
+        /// <summary>By position, as Excel's: a property deleted during the loop moves the next one into its place, which the loop then passes over.</summary>
+        public IEnumerator GetEnumerator() { for (int i = 0; i < List.Count; i++) yield return List[i]; }
         public CustomProperty Add(string Name, object Value)
         {
             var p = new CustomProperty(this) { Name = Name, Value = Value };
