@@ -175,6 +175,12 @@ namespace tests
             Modal(() => Ribbon("Manual").DoClick(), Choose(true));
             Assert.Equal(2, Loader.App.ActiveWorkbook.Worksheets.Count);
             Assert.Contains("Tenor", ((object[,])Sheet.UsedRange.Value).Cast<object>().Select(Convert.ToString));
+
+            // Properties of components no longer there are all cleared when the pages are refreshed.
+            Sheet.CustomProperties.Add("ipushpull_1", "{}");
+            Sheet.CustomProperties.Add("ipushpull_2", "{}");
+            Api.RefreshServerInfo();
+            Assert.Equal(0, Sheet.CustomProperties.Count);
         }
 
         [Fact]

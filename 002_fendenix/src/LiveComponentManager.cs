@@ -5,6 +5,7 @@ using Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 
@@ -187,10 +188,11 @@ namespace fendenix
         internal static void WriteToWorkbook(Workbook Wb)
         {
             // All old entries are cleared first so that components removed since the last save
-            // leave no stale property behind.
+            // leave no stale property behind. Each sheet's properties are listed before any is
+            // deleted, since a deletion shifts the ones after it.
             foreach (Worksheet ws in Wb.Worksheets)
             {
-                foreach (Microsoft.Office.Interop.Excel.CustomProperty c in ws.CustomProperties)
+                foreach (Microsoft.Office.Interop.Excel.CustomProperty c in ws.CustomProperties.Cast<Microsoft.Office.Interop.Excel.CustomProperty>().ToList())
                 {
                     if (c.Name.StartsWith("ipushpull_"))
                     {
