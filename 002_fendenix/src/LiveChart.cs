@@ -70,7 +70,7 @@ namespace fendenix
                 {
                     if (this.Chart != null)
                     {
-                        wb = this.Chart.Parent.Parent as Excel.Workbook;
+                        wb = this.Chart.Parent.Parent.Parent as Excel.Workbook;
                     }
                 }
                 catch (Exception x)
