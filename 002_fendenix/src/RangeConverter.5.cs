@@ -38,7 +38,7 @@ namespace fendenix
                             case XlFormatConditionOperator.xlEqual:
 
                                 // The comparisons are dynamic, because both Value and the
-                                // evaluated result are object; a cell value that cannot be
+                                // evaluated result are dynamic; a cell value that cannot be
                                 // compared with the evaluated result throws at run time.
                                 if (currentCell.Value == GetEvaluateValue(app.Evaluate(c.Formula1)))
                                 {

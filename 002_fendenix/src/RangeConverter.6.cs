@@ -19,7 +19,7 @@ namespace fendenix
 
         private static Regex _linkReg = new Regex(@"^\[((?<foldername>[\w_-]+)(\/|\\)(?<pagename>[\w_-]+))|(?<pagename>[\w_-]*)\]$", RegexOptions.IgnoreCase);
 
-        private object GetEvaluateValue(object conditionVal)
+        private dynamic GetEvaluateValue(object conditionVal)
         {
             Excel.Range rg = conditionVal as Excel.Range;
             if (rg == null)
