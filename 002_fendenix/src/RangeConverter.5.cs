@@ -28,8 +28,8 @@ namespace fendenix
                 foreach (FormatCondition c in currentCell.FormatConditions)
                 {
                     // Cell-value rules compare the cell against Formula1 (and Formula2 for between
-                    // rules) evaluated by Excel; every other rule type goes to the formula branch
-                    // below.
+                    // rules) evaluated by Excel on the cell's sheet; every other rule type goes to
+                    // the formula branch below.
                     if (c.Type == (int)XlFormatConditionType.xlCellValue)
                     {
                         switch ((XlFormatConditionOperator)c.Operator)
@@ -40,21 +40,21 @@ namespace fendenix
                                 // The comparisons are dynamic, because both Value and the
                                 // evaluated result are dynamic; a cell value that cannot be
                                 // compared with the evaluated result throws at run time.
-                                if (currentCell.Value == GetEvaluateValue(app.Evaluate(c.Formula1)))
+                                if (currentCell.Value == GetEvaluateValue(currentCell.Worksheet.Evaluate(c.Formula1)))
                                 {
                                     activeFormat = c;
                                 }
                                 break;
                             case XlFormatConditionOperator.xlNotEqual:
 
-                                if (currentCell.Value != GetEvaluateValue(app.Evaluate(c.Formula1)))
+                                if (currentCell.Value != GetEvaluateValue(currentCell.Worksheet.Evaluate(c.Formula1)))
                                 {
                                     activeFormat = c;
                                 }
                                 break;
                             case XlFormatConditionOperator.xlGreater:
 
-                                if (currentCell.Value > GetEvaluateValue(app.Evaluate(c.Formula1)))
+                                if (currentCell.Value > GetEvaluateValue(currentCell.Worksheet.Evaluate(c.Formula1)))
                                 {
                                     activeFormat = c;
                                 }
@@ -62,7 +62,7 @@ namespace fendenix
                                 break;
                             case XlFormatConditionOperator.xlGreaterEqual:
 
-                                if (currentCell.Value >= GetEvaluateValue(app.Evaluate(c.Formula1)))
+                                if (currentCell.Value >= GetEvaluateValue(currentCell.Worksheet.Evaluate(c.Formula1)))
                                 {
                                     activeFormat = c;
                                 }
@@ -70,28 +70,28 @@ namespace fendenix
                                 break;
                             case XlFormatConditionOperator.xlLess:
 
-                                if (currentCell.Value < GetEvaluateValue(app.Evaluate(c.Formula1)))
+                                if (currentCell.Value < GetEvaluateValue(currentCell.Worksheet.Evaluate(c.Formula1)))
                                 {
                                     activeFormat = c;
                                 }
                                 break;
                             case XlFormatConditionOperator.xlLessEqual:
 
-                                if (currentCell.Value <= GetEvaluateValue(app.Evaluate(c.Formula1)))
+                                if (currentCell.Value <= GetEvaluateValue(currentCell.Worksheet.Evaluate(c.Formula1)))
                                 {
                                     activeFormat = c;
                                 }
                                 break;
                             case XlFormatConditionOperator.xlBetween:
 
-                                if (currentCell.Value >= GetEvaluateValue(app.Evaluate(c.Formula1)) && currentCell.Value <= GetEvaluateValue(app.Evaluate(c.Formula2)))
+                                if (currentCell.Value >= GetEvaluateValue(currentCell.Worksheet.Evaluate(c.Formula1)) && currentCell.Value <= GetEvaluateValue(currentCell.Worksheet.Evaluate(c.Formula2)))
                                 {
                                     activeFormat = c;
                                 }
                                 break;
                             case XlFormatConditionOperator.xlNotBetween:
 
-                                if (currentCell.Value < GetEvaluateValue(app.Evaluate(c.Formula1)) || currentCell.Value > GetEvaluateValue(app.Evaluate(c.Formula2)))
+                                if (currentCell.Value < GetEvaluateValue(currentCell.Worksheet.Evaluate(c.Formula1)) || currentCell.Value > GetEvaluateValue(currentCell.Worksheet.Evaluate(c.Formula2)))
                                 {
                                     activeFormat = c;
                                 }
