@@ -1,5 +1,6 @@
 using Microsoft.Office.Interop.Excel;
 using System;
+using System.Linq;
 using Application = Microsoft.Office.Interop.Excel.Application;
 
 
@@ -25,7 +26,9 @@ namespace fendenix
                 
                
                 
-                foreach (FormatCondition c in currentCell.FormatConditions)
+                // Colour scales, data bars and icon sets are not FormatCondition objects and are
+                // passed over.
+                foreach (FormatCondition c in currentCell.FormatConditions.OfType<FormatCondition>())
                 {
                     // Cell-value rules compare the cell against Formula1 (and Formula2 for between
                     // rules) evaluated by Excel on the cell's sheet; every other rule type goes to
