@@ -405,9 +405,8 @@ namespace fendenix
 
         private void OnPagePulled(int pullID, string statusMessage)
         {
-            // Keeps only the text before the first '['. If the message has no '[', IndexOf returns
-            // -1 and Substring throws.
-            StatusMessage = statusMessage.Substring(0, statusMessage.IndexOf('['));
+            // Keeps only the text before the first '['; a message with no '[' is kept whole.
+            StatusMessage = statusMessage.Split('[')[0];
             SharedRangeManager.Instance.AddToPendingUpdates(this);
         }
 
