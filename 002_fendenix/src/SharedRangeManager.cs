@@ -217,9 +217,10 @@ namespace fendenix
                     {
                         if (sr.Clashes(theRange))
                         {
-                            // Each clashing share is switched off before it is dropped from the
-                            // list.
+                            // Each clashing share is switched off and taken out of the pending
+                            // updates before it is dropped from the list.
                             sr.Active = false;
+                            RemoveFromPendingUpdates(sr);
                             return true;
                         }
                     }
