@@ -110,8 +110,9 @@ namespace fendenix
                 deltaContent.AddCols(oldColCount, deltaCols);
             }
                 
-            // Only the cells reported as changed are compared. Each must lie inside newRange and
-            // inside oldContent, because relRow and relCol index oldContent with no bounds check.
+            // Only the cells reported as changed are compared. Each must lie inside newRange; cells
+            // outside oldContent (added by growth) are always sent, and the bounds check comes
+            // before the indexer so oldContent is never read out of range.
             foreach (Microsoft.Office.Interop.Excel.Range cell in changedCells.Cells)
             {
                 int relRow = cell.Row - topRow;
@@ -126,7 +127,7 @@ namespace fendenix
                 // Cells that were added by growth but did not change are not sent by this
                 // overload. The comparison uses Value2 text, so a change that affects only the
                 // displayed text is ignored.
-                if (newValue != oldContent[relRow, relCol].Value)
+                if (relRow >= oldRowCount || relCol >= oldColCount || newValue != oldContent[relRow, relCol].Value)
                 {
                     CellRef cr = new CellRef {Row=relRow, Col=relCol};
                     cr.Cell = new Cell();
