@@ -404,7 +404,7 @@ namespace fendenix
                     strRet = "#DIV/0!";
                     break;
                 case ADXExcelError.adxlErrNA:
-                    strRet = "#N/A!";
+                    strRet = "#N/A";
                     break;
                 case ADXExcelError.adxlErrName:
                     strRet = "#NAME?";
