@@ -538,10 +538,9 @@ namespace fendenix
 				if (page != null)
 				{
 					var rangeRef = Module.CallWorksheetFunction(ADXExcelWorksheetFunction.Caller) as ADXExcelRef;
-					// The size check uses the index differences, not the cell counts, so a 1001 by
-					// 1001 caller range is measured as 1000 times 1000; the cast to long prevents
-					// int overflow on very large ranges.
-					if ((long) (rangeRef.RowLast - rangeRef.RowFirst) * (rangeRef.ColumnLast - rangeRef.ColumnFirst) > Common.MaxCellSelection)
+					// The size check uses the cell counts, so a single row or column is measured
+					// too; the cast to long prevents int overflow on very large ranges.
+					if ((long) (rangeRef.RowLast - rangeRef.RowFirst + 1) * (rangeRef.ColumnLast - rangeRef.ColumnFirst + 1) > Common.MaxCellSelection)
 						return new [,] { { string.Format(fendenix.Properties.Resources.IPP_XLL_RANGE_OVERSIZED, Common.MaxCellSelection) } };
 
 					// The content is shaped to the caller's array-formula range, for example rows
