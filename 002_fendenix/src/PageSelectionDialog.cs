@@ -152,9 +152,10 @@ namespace fendenix
                     }
                 }
 
-                // A folder is added only when at least one page passed the filter, so filtering
-                // hides folders with no matches.
-                if (node.Nodes.Count > 0)
+                // Without a filter every folder is added, empty ones too; with one, a folder is
+                // added only when at least one page passed it, so filtering hides folders with no
+                // matches.
+                if (node.Nodes.Count > 0 || !useFilter)
                 {
                     treePages.Nodes.Add(node);
                 }
