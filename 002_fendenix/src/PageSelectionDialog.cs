@@ -514,7 +514,7 @@ namespace fendenix
             treePages.EndUpdate();
 
             // Called after EndUpdate so scrolling happens once the tree repaints.
-            treePages.SelectedNode.EnsureVisible();
+            treePages.SelectedNode?.EnsureVisible();
         }
 
         private void treePages_NodeMouseDoubleClick(object sender, TreeNodeMouseClickEventArgs e)
