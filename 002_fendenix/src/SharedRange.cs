@@ -412,7 +412,9 @@ namespace fendenix
 
         public void OnInitialPushRequestComplete(ixverio.iPPStatus status, ixverio.Page page)
         {
-            AddToPullReferences();
+            // A pull reference taken earlier (Active or Interval changed first) is swapped out.
+            int oldPullID = AddToPullReferences();
+            RemoveFromPullReferences(oldPullID);
             // This is the only subscription to DeltaUpdates. It happens after the first full push
             // completes, whatever the status.
             Page.DeltaUpdates += new EventHandler<DeltaContentEventArgs>(OnPagePulled);
