@@ -293,14 +293,16 @@ namespace fendenix
         }
 
         /// <summary>
-        /// The lookup key is page then folder, both upper-cased, so names match regardless of case.
+        /// The lookup key is page then folder, both upper-cased, so names match regardless of case,
+        /// and joined by '|' as the push proxies' keys are, so page "AB" in "C" and "A" in "BC"
+        /// get two keys.
         /// </summary>
         internal static PullProxy FindProxy(string pageName, string folderName)
         {
             pageName = pageName.ToUpper();
             folderName = folderName.ToUpper();
             PullProxy ret = null;
-            _iPullProxies.TryGetValue(pageName + folderName, out ret);
+            _iPullProxies.TryGetValue(pageName + "|" + folderName, out ret);
             return ret;
         }
 
@@ -316,7 +318,7 @@ namespace fendenix
             if (ret == null)
             {
                 ret = new PullProxy(folderName, pageName);
-                _iPullProxies[pageName + folderName] = ret;
+                _iPullProxies[pageName + "|" + folderName] = ret;
             }
             return ret;
         }
@@ -325,7 +327,7 @@ namespace fendenix
         {
             pageName = pageName.ToUpper();
             folderName = folderName.ToUpper();
-            _iPullProxies.Remove(pageName + folderName);
+            _iPullProxies.Remove(pageName + "|" + folderName);
         }
 
         internal static void OnApiLogin(object sender, EventArgs args)
