@@ -405,15 +405,16 @@ namespace fendenix
 
         private void OnPagePulled(int pullID, string statusMessage)
         {
-            // Keeps only the text before the first '['. If the message has no '[', IndexOf returns
-            // -1 and Substring throws.
-            StatusMessage = statusMessage.Substring(0, statusMessage.IndexOf('['));
+            // Keeps only the text before the first '['; a message with no '[' is kept whole.
+            StatusMessage = statusMessage.Split('[')[0];
             SharedRangeManager.Instance.AddToPendingUpdates(this);
         }
 
         public void OnInitialPushRequestComplete(ixverio.iPPStatus status, ixverio.Page page)
         {
-            AddToPullReferences();
+            // A pull reference taken earlier (Active or Interval changed first) is swapped out.
+            int oldPullID = AddToPullReferences();
+            RemoveFromPullReferences(oldPullID);
             // This is the only subscription to DeltaUpdates. It happens after the first full push
             // completes, whatever the status.
             Page.DeltaUpdates += new EventHandler<DeltaContentEventArgs>(OnPagePulled);

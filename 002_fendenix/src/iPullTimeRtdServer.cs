@@ -101,7 +101,7 @@ namespace fendenix {
                 interval = 10;
             }
             bool text;
-            if(!Boolean.TryParse(Strings.GetValue(1) as string, out text)) {
+            if(Strings.Length < 2 || !Boolean.TryParse(Strings.GetValue(1) as string, out text)) {
                 // A missing or unparsable flag defaults to text output.
                 text = true;
             }
@@ -162,6 +162,9 @@ namespace fendenix {
         }
 
         protected override void Dispose(bool disposing) {
+            if(disposing) {
+                _timer.Dispose();
+            }
             if(disposing && (components != null)) {
                 components.Dispose();
             }
