@@ -167,8 +167,9 @@ namespace ixverio
                 log.Info(ex.Message);
                 // A keys file that cannot be read is kept aside, so saving the new empty store
                 // does not overwrite its keys.
-                if (File.Exists(FilePath(folder)))
-                    File.Copy(FilePath(folder), FilePath(folder) + ".unreadable", true);
+                string path = FilePath(folder);
+                if (File.Exists(path))
+                    File.Copy(path, path + ".unreadable", true);
                 store = new EncryptionKeyStore();
                 store.Folder = folder;
 	        }
