@@ -1,6 +1,0 @@
-namespace fendenix
-{
-    partial class RangeConverter
-    {
-    }
-}
