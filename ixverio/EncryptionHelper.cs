@@ -162,9 +162,9 @@ namespace ixverio
 
                     using (MemoryStream ms = new MemoryStream(content))
                     using (CryptoStream cryptoStream = new CryptoStream(ms, decryptor, CryptoStreamMode.Read))
-                    using (StreamReader sw = new StreamReader(cryptoStream))
+                    using (StreamReader reader = new StreamReader(cryptoStream))
                     {
-                        json = sw.ReadToEnd();
+                        json = reader.ReadToEnd();
                     }
                 }                
 	        }

@@ -223,12 +223,12 @@ namespace ixverio
             }
         }
 
-        private static string FilePath(Folder d)
+        private static string FilePath(Folder folder)
         {
             UriBuilder uri = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
             string path = Uri.UnescapeDataString(uri.Path);
 
-            return String.Format("{0}\\{1}.keys", System.IO.Path.GetDirectoryName(path), d.Name);
+            return String.Format("{0}\\{1}.keys", System.IO.Path.GetDirectoryName(path), folder.Name);
         }
 
         protected static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);

@@ -89,7 +89,7 @@ namespace ixverio
                     {
                         // A response that does not parse as content is logged but still counts as
                         // a successful push below.
-                        log.Error("ServerPullRequest.Execute: Failed to deserialize delta push response");
+                        log.Error("ServerDeltaPushRequest.Execute: Failed to deserialize delta push response");
                     }
 
                     status = new iPPStatus(HttpStatusCode.OK, true);
@@ -130,12 +130,12 @@ namespace ixverio
                         else if (errorResponse.StatusCode == (HttpStatusCode)429)
                         {
                             //Rate throttling with headers
-                            int w;
+                            int timeout;
                             // The wait header sets the retry delay that the push cache uses. If
                             // the header is missing or not an integer, the delay stays at its
                             // default.
-                            if (int.TryParse(errorResponse.Headers["X-Throttle-Wait-Seconds"], out w))
-                                status.Timeout = w;
+                            if (int.TryParse(errorResponse.Headers["X-Throttle-Wait-Seconds"], out timeout))
+                                status.Timeout = timeout;
                         }
                         else if (errorResponse.StatusCode == HttpStatusCode.BadRequest)
                         {

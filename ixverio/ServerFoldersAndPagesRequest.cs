@@ -90,10 +90,10 @@ namespace ixverio
 
         private void ExtractFolders(string json)
         {
-            List<JToken> _mylist = JObject.Parse(json)["domains"].Children().ToList();
+            List<JToken> jsonFolders = JObject.Parse(json)["domains"].Children().ToList();
 
             List<Folder> serverFolders = new List<Folder>();
-            foreach (JToken jsonFolder in _mylist)
+            foreach (JToken jsonFolder in jsonFolders)
             {
                 Folder folder = JsonConvert.DeserializeObject<Folder>(jsonFolder.ToString());
                 if (folder != null)
@@ -162,9 +162,9 @@ namespace ixverio
         {
             // Parses the same JSON again; ExtractFolders must run first so that folders from this
             // response already exist in API.Folders.
-            List<JToken> childrenFolder = JObject.Parse(json)["domains"].Children().ToList();
+            List<JToken> jsonFolders = JObject.Parse(json)["domains"].Children().ToList();
 
-            foreach (JToken jsonFolder in childrenFolder)
+            foreach (JToken jsonFolder in jsonFolders)
             {
                 Folder folder = API.GetFolderByName(jsonFolder["name"].ToString());
 
@@ -173,14 +173,14 @@ namespace ixverio
 
                     // Throws if a folder entry has no "current_user_domain_page_access" or
                     // "pages"; the throw is caught in Execute as an unknown error.
-                    List<JToken> children =
+                    List<JToken> jsonPages =
                         jsonFolder["current_user_domain_page_access"]["pages"]
                             .Children()
                             .ToList();
 
 
                     List<Page> serverPages = new List<Page>();
-                    foreach (JToken jsonPage in children)
+                    foreach (JToken jsonPage in jsonPages)
                     {
                         Page page = JsonConvert.DeserializeObject<Page>(jsonPage.ToString());
                         if (page != null && PassesFiltering(page))

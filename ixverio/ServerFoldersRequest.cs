@@ -48,9 +48,9 @@ namespace ixverio
 
                     // Throws when the response has no "folders" key, and the exception handler
                     // below reports it with default(HttpStatusCode).
-                    List<JToken> properties = JObject.Parse(jsonResult)["folders"].Children().ToList();
+                    List<JToken> jsonFolders = JObject.Parse(jsonResult)["folders"].Children().ToList();
                     List<Folder> serverFolders = new List<Folder>();
-                    foreach (JToken jsonFolder in properties)
+                    foreach (JToken jsonFolder in jsonFolders)
                     {
                         Folder folder = JsonConvert.DeserializeObject<Folder>(jsonFolder.ToString());
                         if (folder != null)

@@ -63,10 +63,10 @@ namespace ixverio
 
                 // The values are percent-escaped so that '&' or '=' in a password cannot break
                 // the form body.
-                string _postData = string.Format(Properties.Resources.IDS_OATH_CONTENT, Uri.EscapeDataString(API.Username), 
+                string postData = string.Format(Properties.Resources.IDS_OATH_CONTENT, Uri.EscapeDataString(API.Username), 
                                                  Uri.EscapeDataString(API.Password), Uri.EscapeDataString(API.Username));
 
-                var data = Encoding.UTF8.GetBytes(_postData);
+                var data = Encoding.UTF8.GetBytes(postData);
                 // ContentLength counts UTF-8 bytes, not characters, and must be set before the
                 // request stream is opened.
                 request.ContentLength = data.Length;

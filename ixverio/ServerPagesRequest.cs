@@ -50,9 +50,9 @@ namespace ixverio
 
                     // Throws when "pages" is missing; the exception handler reports it as an
                     // unknown error.
-                    List<JToken> properties = JObject.Parse(jsonResult)["pages"].Children().ToList();
+                    List<JToken> jsonPages = JObject.Parse(jsonResult)["pages"].Children().ToList();
                     List<Page> serverPages = new List<Page>();
-                    foreach (JToken jsonPage in properties)
+                    foreach (JToken jsonPage in jsonPages)
                     {
                         Page page = JsonConvert.DeserializeObject<Page>(jsonPage.ToString());
                         if (page != null)

@@ -141,16 +141,16 @@ namespace ixverio
                                 try
                                 {
                                     JObject resultObj = JObject.Parse(error);
-                                    JToken encryption_type_used;
-                                    if(!resultObj.TryGetValue("encryption_type_used", out encryption_type_used))
-                                        resultObj.TryGetValue("encryption_key_used", out encryption_type_used);
+                                    JToken encryptionToken;
+                                    if(!resultObj.TryGetValue("encryption_type_used", out encryptionToken))
+                                        resultObj.TryGetValue("encryption_key_used", out encryptionToken);
 
                                     // Takes the first element of the returned token; when neither
                                     // key exists, the null token throws and is ignored.
-                                    string abc = encryption_type_used.First.ToString();
+                                    string message = encryptionToken.First.ToString();
 
-                                    if (!String.IsNullOrEmpty(abc))
-                                        status = new iPPStatus(resp.StatusCode, API.LoggedIn, abc + ". Please refresh.");
+                                    if (!String.IsNullOrEmpty(message))
+                                        status = new iPPStatus(resp.StatusCode, API.LoggedIn, message + ". Please refresh.");
                                 }
                                 catch (Exception) { } //ignore..
                             }

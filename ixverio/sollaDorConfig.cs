@@ -153,8 +153,8 @@ namespace ixverio
                         doc.Load(reader);
                     }
 
-                    XmlNode wf = doc.SelectSingleNode("RWFolderConfig/FolderLocation");
-                    string rwFolderPath = wf.InnerText;
+                    XmlNode folderLocation = doc.SelectSingleNode("RWFolderConfig/FolderLocation");
+                    string rwFolderPath = folderLocation.InnerText;
 
                     return (String.IsNullOrEmpty(rwFolderPath) ? configFolder : rwFolderPath);
                 }
