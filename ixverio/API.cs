@@ -490,8 +490,8 @@ namespace ixverio
                 if (AccessToken == oldAccessToken)
                 {
                     //we need to renew
-                    ServerRenewAuthRequest renew_req = new ServerRenewAuthRequest(this);
-                    if (renew_req.Execute().OK)
+                    ServerRenewAuthRequest renewRequest = new ServerRenewAuthRequest(this);
+                    if (renewRequest.Execute().OK)
                     {
                         newAccessToken = AccessToken;                                                
                         return true;
@@ -660,14 +660,14 @@ namespace ixverio
             public int Compare(CellRef x, CellRef y)
             {
                 // Row-major order: row first, then column.
-                int xx = x.Row.CompareTo(y.Row);
+                int result = x.Row.CompareTo(y.Row);
 
-                if (xx == 0)
-                    xx = x.Col.CompareTo(y.Col);
+                if (result == 0)
+                    result = x.Col.CompareTo(y.Col);
 
 
 
-                return xx;
+                return result;
             }
         }
     }
@@ -704,15 +704,12 @@ namespace ixverio
 
     public class DeltaContent
     {
-        // Type: List<DeltaContentRow>
         [Newtonsoft.Json.JsonProperty(PropertyName = "content_delta", NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
         private List<DeltaContentRow> _rows = new List<DeltaContentRow>();
 
-        // Type: HashSet<long>
         [Newtonsoft.Json.JsonProperty(PropertyName = "new_rows", NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
         private HashSet<long> _newRows = new HashSet<long>();
 
-        // Type: HashSet<long>
         [Newtonsoft.Json.JsonProperty(PropertyName = "new_cols", NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
         private HashSet<long> _newCols = new HashSet<long>();
 

@@ -33,25 +33,25 @@ namespace ixverio
         {
             get
             {
-                string time = "";
+                string status = "";
 
                 if (LastPushHTTPRequestWasSuccessful)
                 {
-                    time = LastPushHTTPUpdateTime.ToString("HH:mm:ss") + " " + LastPushHTTPStatus;
+                    status = LastPushHTTPUpdateTime.ToString("HH:mm:ss") + " " + LastPushHTTPStatus;
                 }
                 else
                 {
-                    time = LastPushHTTPUpdateTime.ToString("HH:mm:ss") + " ERROR: " + LastPushHTTPStatus;
+                    status = LastPushHTTPUpdateTime.ToString("HH:mm:ss") + " ERROR: " + LastPushHTTPStatus;
                 }
 
                 // The push cache is created lazily on the first Push or PushDelta, so before that
                 // no pending marker can appear.
                 if (_cache != null && _cache.PushPending)
                 {
-                    time += " (push pending...)";
+                    status += " (push pending...)";
                 }
 
-                return time;
+                return status;
             }
             private set { }
         }
@@ -67,17 +67,17 @@ namespace ixverio
         {
             get
             {
-                string time = "";
+                string status = "";
 
                 if (LastPullHTTPRequestWasSuccessful)
                 {
-                    time = LastPullHTTPUpdateTime.ToString("HH:mm:ss") + " " + LastPullHTTPStatus;
+                    status = LastPullHTTPUpdateTime.ToString("HH:mm:ss") + " " + LastPullHTTPStatus;
                 }
                 else
                 {
-                    time = LastPullHTTPUpdateTime.ToString("HH:mm:ss") + " ERROR: " + LastPullHTTPStatus;
+                    status = LastPullHTTPUpdateTime.ToString("HH:mm:ss") + " ERROR: " + LastPullHTTPStatus;
                 }
-                return time;
+                return status;
             }
             private set { }
         }
@@ -327,8 +327,6 @@ namespace ixverio
         /// </summary>
         public bool GetMetaData(string item, out Object data)
         {
-            bool found = true;
-
             item = item?.ToUpper();
             if (string.IsNullOrEmpty(item))
                 item = Resources.IDS_PAGE_METADATA_WHENUPDATED;
@@ -337,12 +335,11 @@ namespace ixverio
             if (metaFunctions.TryGetValue(item, out function))
             {
                 data = function();
-                return found;
+                return true;
             }
 
             data = null;
-            found = false;
-            return found;
+            return false;
         }
 
         [JsonIgnore]
@@ -413,7 +410,7 @@ namespace ixverio
 
                 JObject jsonObject = JObject.Parse(responseJson);
                 var encryptionType = jsonObject["encryption_type_used"].ToObject<int>();
-                if (encryptionType != 0)
+                if (encryptionType != (int)global::ixverio.EncryptionType.NO_ENCRYPTION)
                 {
                     string keyName = jsonObject["encryption_key_used"].ToString();
                     EncryptionKey key = Folder.Keys.GetByName(keyName);

@@ -200,7 +200,6 @@ namespace ixverio
                     {
                         DeltaContent newDeltas = _deltas;
                         _deltas = deltas;
-                        _nextPushCallback = callBack;
                         _deltas.ApplyDeltas(newDeltas);
                     }
 

@@ -69,7 +69,7 @@ namespace ixverio
                     }
                     else if (response.StatusCode == HttpStatusCode.NoContent)
                     {
-                        status = status = new iPPStatus(HttpStatusCode.OK, true);
+                        status = new iPPStatus(HttpStatusCode.OK, true);
                     }
                     else
                     {

@@ -75,9 +75,9 @@ namespace ixverio
             {
                 API.Logout();
                 stat = new iPPStatus(HttpStatusCode.ServiceUnavailable, false, null);
-            };
+            }
            
-            return (stat);
+            return stat;
         }             
     }
 }

@@ -24,15 +24,15 @@ namespace ixverio
         {
             log.InfoFormat("ServerUserInfoRequest.Execute: user:{0}", API.Username);
 
-            bool bRetry = true;
+            bool retry = true;
             bool renewed = false;
             iPPStatus stat = null;
 
-            while (bRetry)
+            while (retry)
             {
                 // Cleared each pass, so only a successful RenewAuth in the 401 branch causes
                 // another attempt.
-                bRetry = false;
+                retry = false;
 
                 try
                 {
@@ -42,8 +42,7 @@ namespace ixverio
                     var json = ServerRequest.GetJson(response);
                     response.Close();
 
-                    var alertRecord = JsonConvert.DeserializeObject<UserInfo>(json);
-                    API.LoggedInUser = alertRecord;
+                    API.LoggedInUser = JsonConvert.DeserializeObject<UserInfo>(json);
 
                     stat = new iPPStatus(HttpStatusCode.OK, true, null);
                 }
@@ -57,10 +56,10 @@ namespace ixverio
                         // with the server's custom_message if one exists.
                         if (httpWebResponse.StatusCode == HttpStatusCode.Unauthorized && !renewed && RenewAuth())
                         {
-                            bRetry = renewed = true;
+                            retry = renewed = true;
                         }
 
-                        if (!bRetry)
+                        if (!retry)
                         {
                             stat = new iPPStatus(httpWebResponse.StatusCode, API.LoggedIn, GetCustomErrorMessage(httpWebResponse));
                             log.Error(stat);
