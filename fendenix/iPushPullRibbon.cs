@@ -8,7 +8,6 @@ namespace fendenix
     using AddinExpress.MSO;
     using ixverio;
     using Microsoft.Office.Interop.Excel;
-    using ixverio;
     using Newtonsoft.Json;
     using System.Drawing;
     using System.Runtime.InteropServices.ComTypes;
@@ -65,8 +64,8 @@ namespace fendenix
         private ADXRibbonMenu adxRibbonMenuPushManual;
         private ADXRibbonMenu adxRibbonMenuPushLive;
         private ADXRibbonButton adxRibbonButtonPushInstantTo;
-        private ADXRibbonButton adxRibbonMenuPushInstantChoose;
-        private ADXRibbonButton adxRibbonMenuPushInstantNewPage;
+        private ADXRibbonButton adxRibbonButtonPushInstantChoose;
+        private ADXRibbonButton adxRibbonButtonPushInstantNewPage;
         private ADXRibbonButton adxRibbonButtonPushLiveTo;
         private ADXRibbonButton adxRibbonButtonPushLiveChoose;
         private ADXRibbonButton adxRibbonButtonPushLiveNew;
@@ -232,8 +231,8 @@ namespace fendenix
             this.adxRibbonMenuPush = new AddinExpress.MSO.ADXRibbonMenu(this.components);
             this.adxRibbonMenuPushManual = new AddinExpress.MSO.ADXRibbonMenu(this.components);
             this.adxRibbonButtonPushInstantTo = new AddinExpress.MSO.ADXRibbonButton(this.components);
-            this.adxRibbonMenuPushInstantChoose = new AddinExpress.MSO.ADXRibbonButton(this.components);
-            this.adxRibbonMenuPushInstantNewPage = new AddinExpress.MSO.ADXRibbonButton(this.components);
+            this.adxRibbonButtonPushInstantChoose = new AddinExpress.MSO.ADXRibbonButton(this.components);
+            this.adxRibbonButtonPushInstantNewPage = new AddinExpress.MSO.ADXRibbonButton(this.components);
             this.adxRibbonMenuPushLive = new AddinExpress.MSO.ADXRibbonMenu(this.components);
             this.adxRibbonButtonPushLiveTo = new AddinExpress.MSO.ADXRibbonButton(this.components);
             this.adxRibbonButtonPushLiveChoose = new AddinExpress.MSO.ADXRibbonButton(this.components);
@@ -742,7 +741,7 @@ namespace fendenix
             this.adxRibbonButtonPullLiveFrom.Id = "adxRibbonButton_4e01fb53c2b5472bb3c42854afee1564";
             this.adxRibbonButtonPullLiveFrom.ImageTransparentColor = System.Drawing.Color.Transparent;
             this.adxRibbonButtonPullLiveFrom.Ribbons = AddinExpress.MSO.ADXRibbons.msrExcelWorkbook;
-            this.adxRibbonButtonPullLiveFrom.OnClick += new AddinExpress.MSO.ADXRibbonOnAction_EventHandler(this.adxRibbonMenuPullLiveFrom_OnClick);
+            this.adxRibbonButtonPullLiveFrom.OnClick += new AddinExpress.MSO.ADXRibbonOnAction_EventHandler(this.adxRibbonButtonPullLiveFrom_OnClick);
             // 
             // adxRibbonButtonPullLiveChoose
             // 
@@ -750,7 +749,7 @@ namespace fendenix
             this.adxRibbonButtonPullLiveChoose.Id = "adxRibbonButton_68f7a4103efd4da8a3c609bd8462aadd";
             this.adxRibbonButtonPullLiveChoose.ImageTransparentColor = System.Drawing.Color.Transparent;
             this.adxRibbonButtonPullLiveChoose.Ribbons = AddinExpress.MSO.ADXRibbons.msrExcelWorkbook;
-            this.adxRibbonButtonPullLiveChoose.OnClick += new AddinExpress.MSO.ADXRibbonOnAction_EventHandler(this.adxRibbonMenuPullLiveChoose_OnClick);
+            this.adxRibbonButtonPullLiveChoose.OnClick += new AddinExpress.MSO.ADXRibbonOnAction_EventHandler(this.adxRibbonButtonPullLiveChoose_OnClick);
             // 
             // adxRibbonMenuPush
             // 
@@ -768,8 +767,8 @@ namespace fendenix
             // 
             this.adxRibbonMenuPushManual.Caption = "Manual";
             this.adxRibbonMenuPushManual.Controls.Add(this.adxRibbonButtonPushInstantTo);
-            this.adxRibbonMenuPushManual.Controls.Add(this.adxRibbonMenuPushInstantChoose);
-            this.adxRibbonMenuPushManual.Controls.Add(this.adxRibbonMenuPushInstantNewPage);
+            this.adxRibbonMenuPushManual.Controls.Add(this.adxRibbonButtonPushInstantChoose);
+            this.adxRibbonMenuPushManual.Controls.Add(this.adxRibbonButtonPushInstantNewPage);
             this.adxRibbonMenuPushManual.Dynamic = true;
             this.adxRibbonMenuPushManual.Id = "adxRibbonMenu_e78c6d053f83471290dfd9d231be2d31";
             this.adxRibbonMenuPushManual.ImageList = this.ippRibbonImages64;
@@ -785,21 +784,21 @@ namespace fendenix
             this.adxRibbonButtonPushInstantTo.Ribbons = AddinExpress.MSO.ADXRibbons.msrExcelWorkbook;
             this.adxRibbonButtonPushInstantTo.OnClick += new AddinExpress.MSO.ADXRibbonOnAction_EventHandler(this.adxRibbonButtonPushInstantTo_OnClick);
             // 
-            // adxRibbonMenuPushInstantChoose
+            // adxRibbonButtonPushInstantChoose
             // 
-            this.adxRibbonMenuPushInstantChoose.Caption = "Choose Page";
-            this.adxRibbonMenuPushInstantChoose.Id = "adxRibbonButton_a76651b5b9724f4883ed675399f3d595";
-            this.adxRibbonMenuPushInstantChoose.ImageTransparentColor = System.Drawing.Color.Transparent;
-            this.adxRibbonMenuPushInstantChoose.Ribbons = AddinExpress.MSO.ADXRibbons.msrExcelWorkbook;
-            this.adxRibbonMenuPushInstantChoose.OnClick += new AddinExpress.MSO.ADXRibbonOnAction_EventHandler(this.adxRibbonMenuPushInstantChoose_OnClick);
+            this.adxRibbonButtonPushInstantChoose.Caption = "Choose Page";
+            this.adxRibbonButtonPushInstantChoose.Id = "adxRibbonButton_a76651b5b9724f4883ed675399f3d595";
+            this.adxRibbonButtonPushInstantChoose.ImageTransparentColor = System.Drawing.Color.Transparent;
+            this.adxRibbonButtonPushInstantChoose.Ribbons = AddinExpress.MSO.ADXRibbons.msrExcelWorkbook;
+            this.adxRibbonButtonPushInstantChoose.OnClick += new AddinExpress.MSO.ADXRibbonOnAction_EventHandler(this.adxRibbonButtonPushInstantChoose_OnClick);
             // 
-            // adxRibbonMenuPushInstantNewPage
+            // adxRibbonButtonPushInstantNewPage
             // 
-            this.adxRibbonMenuPushInstantNewPage.Caption = "New Page";
-            this.adxRibbonMenuPushInstantNewPage.Id = "adxRibbonButton_3bbb6dfa893e46a7b259416b1f2641a5";
-            this.adxRibbonMenuPushInstantNewPage.ImageTransparentColor = System.Drawing.Color.Transparent;
-            this.adxRibbonMenuPushInstantNewPage.Ribbons = AddinExpress.MSO.ADXRibbons.msrExcelWorkbook;
-            this.adxRibbonMenuPushInstantNewPage.OnClick += new AddinExpress.MSO.ADXRibbonOnAction_EventHandler(this.adxRibbonMenuPushInstantNewPage_OnClick);
+            this.adxRibbonButtonPushInstantNewPage.Caption = "New Page";
+            this.adxRibbonButtonPushInstantNewPage.Id = "adxRibbonButton_3bbb6dfa893e46a7b259416b1f2641a5";
+            this.adxRibbonButtonPushInstantNewPage.ImageTransparentColor = System.Drawing.Color.Transparent;
+            this.adxRibbonButtonPushInstantNewPage.Ribbons = AddinExpress.MSO.ADXRibbons.msrExcelWorkbook;
+            this.adxRibbonButtonPushInstantNewPage.OnClick += new AddinExpress.MSO.ADXRibbonOnAction_EventHandler(this.adxRibbonButtonPushInstantNewPage_OnClick);
             // 
             // adxRibbonMenuPushLive
             // 
@@ -820,7 +819,7 @@ namespace fendenix
             this.adxRibbonButtonPushLiveTo.Id = "adxRibbonButton_9e0cdcb5df504249870461579e12d61c";
             this.adxRibbonButtonPushLiveTo.ImageTransparentColor = System.Drawing.Color.Transparent;
             this.adxRibbonButtonPushLiveTo.Ribbons = AddinExpress.MSO.ADXRibbons.msrExcelWorkbook;
-            this.adxRibbonButtonPushLiveTo.OnClick += new AddinExpress.MSO.ADXRibbonOnAction_EventHandler(this.adxRibbonMenuPushLiveTo_OnClick);
+            this.adxRibbonButtonPushLiveTo.OnClick += new AddinExpress.MSO.ADXRibbonOnAction_EventHandler(this.adxRibbonButtonPushLiveTo_OnClick);
             // 
             // adxRibbonButtonPushLiveChoose
             // 
@@ -828,7 +827,7 @@ namespace fendenix
             this.adxRibbonButtonPushLiveChoose.Id = "adxRibbonButton_875213b5ce094fbabaf18457625290a2";
             this.adxRibbonButtonPushLiveChoose.ImageTransparentColor = System.Drawing.Color.Transparent;
             this.adxRibbonButtonPushLiveChoose.Ribbons = AddinExpress.MSO.ADXRibbons.msrExcelWorkbook;
-            this.adxRibbonButtonPushLiveChoose.OnClick += new AddinExpress.MSO.ADXRibbonOnAction_EventHandler(this.adxRibbonMenuPushLiveChoose_OnClick);
+            this.adxRibbonButtonPushLiveChoose.OnClick += new AddinExpress.MSO.ADXRibbonOnAction_EventHandler(this.adxRibbonButtonPushLiveChoose_OnClick);
             // 
             // adxRibbonButtonPushLiveNew
             // 
@@ -836,7 +835,7 @@ namespace fendenix
             this.adxRibbonButtonPushLiveNew.Id = "adxRibbonButton_a345b6ad9aab44af8ee36abed10c264a";
             this.adxRibbonButtonPushLiveNew.ImageTransparentColor = System.Drawing.Color.Transparent;
             this.adxRibbonButtonPushLiveNew.Ribbons = AddinExpress.MSO.ADXRibbons.msrExcelWorkbook;
-            this.adxRibbonButtonPushLiveNew.OnClick += new AddinExpress.MSO.ADXRibbonOnAction_EventHandler(this.adxRibbonMenuPushLiveNew_OnClick);
+            this.adxRibbonButtonPushLiveNew.OnClick += new AddinExpress.MSO.ADXRibbonOnAction_EventHandler(this.adxRibbonButtonPushLiveNew_OnClick);
             // 
             // adxRibbonMenuShare
             // 
@@ -1046,7 +1045,7 @@ namespace fendenix
 
         private void iPushPullRibbon_AddinInitialize(object sender, EventArgs e)
         {
-            log.InfoFormat("   ***   Ribbon: AddinInitialize, thread {0} in {1} with AppFolderID = {2}.", Thread.CurrentThread.ManagedThreadId, Thread.GetDomain().FriendlyName, Thread.GetDomainID().ToString());
+            log.InfoFormat("   ***   Ribbon: AddinInitialize, thread {0} in {1} with AppDomainID = {2}.", Thread.CurrentThread.ManagedThreadId, Thread.GetDomain().FriendlyName, Thread.GetDomainID().ToString());
 
             
         }
@@ -1063,7 +1062,7 @@ namespace fendenix
         /// </summary>
         public void AddInStartup()
         {
-            log.InfoFormat("   ***   Ribbon: StartupComplete, thread {0} in {1} with AppFolderID = {2}.", Thread.CurrentThread.ManagedThreadId, Thread.GetDomain().FriendlyName, Thread.GetDomainID().ToString());
+            log.InfoFormat("   ***   Ribbon: StartupComplete, thread {0} in {1} with AppDomainID = {2}.", Thread.CurrentThread.ManagedThreadId, Thread.GetDomain().FriendlyName, Thread.GetDomainID().ToString());
 
             try
             {
@@ -1136,7 +1135,7 @@ namespace fendenix
                 string filename = ExcelApp.GetSaveAsFilename(ExcelApp.ActiveWorkbook.Name, "Excel Files (*.xlsx; *.xlsm), *.xlsx; *.xlsm", Type.Missing, "Save snapshot as...") as string;
                 if (!string.IsNullOrEmpty(filename))
                 {
-                    ((Excel.Workbook)ExcelApp.ActiveWorkbook).SaveCopyAs(filename);
+                    ExcelApp.ActiveWorkbook.SaveCopyAs(filename);
                     Excel.Workbook wb = ExcelApp.Workbooks.Open(filename,
                         Type.Missing,
                         Type.Missing,
@@ -1199,8 +1198,8 @@ namespace fendenix
                                 Range rng2 = foundRange.CurrentArray;
                                 if (rng2 != null)
                                 {
-                                    dynamic var = rng2.Value;
-                                    rng2.CurrentArray.Value = var;
+                                    dynamic values = rng2.Value;
+                                    rng2.CurrentArray.Value = values;
                                 }
                             }
                             else
@@ -1350,7 +1349,7 @@ namespace fendenix
             if (RangeSelectionCheck(false))
             {
                 Excel.Range r = ExcelApp.Selection as Excel.Range;
-                ixverio.iPPStatus status = selectedPage.PullStatic();
+                selectedPage.PullStatic();
 
                 // Expansion happens before the array check, so the check covers the whole area the
                 // page will fill.
@@ -1952,12 +1951,12 @@ namespace fendenix
             ManualPush(PageSelectionDialog.SelectedPage);
         }
 
-        private void adxRibbonMenuPushInstantChoose_OnClick(object sender, IRibbonControl control, bool pressed)
+        private void adxRibbonButtonPushInstantChoose_OnClick(object sender, IRibbonControl control, bool pressed)
         {
             ManualPush();
         }
 
-        private void adxRibbonMenuPushInstantNewPage_OnClick(object sender, IRibbonControl control, bool pressed)
+        private void adxRibbonButtonPushInstantNewPage_OnClick(object sender, IRibbonControl control, bool pressed)
         {
 
             CreatePageDialog dialog = new CreatePageDialog();
@@ -2002,25 +2001,25 @@ namespace fendenix
             ixverio.Page page = PageSelectionDialog.SelectedPage;
             if (page == null)
             {
-                adxRibbonButtonPushLiveTo.Visible = false; ;
+                adxRibbonButtonPushLiveTo.Visible = false;
                 return;
             }
 
             adxRibbonButtonPushLiveTo.Caption = string.Format("Push to {0}/{1}", page.Folder.Name, page.Name);
-            adxRibbonButtonPushLiveTo.Visible = true; ;
+            adxRibbonButtonPushLiveTo.Visible = true;
         }
 
-        private void adxRibbonMenuPushLiveTo_OnClick(object sender, IRibbonControl control, bool pressed)
+        private void adxRibbonButtonPushLiveTo_OnClick(object sender, IRibbonControl control, bool pressed)
         {
             LivePush(PageSelectionDialog.SelectedPage );
         }
 
-        private void adxRibbonMenuPushLiveChoose_OnClick(object sender, IRibbonControl control, bool pressed)
+        private void adxRibbonButtonPushLiveChoose_OnClick(object sender, IRibbonControl control, bool pressed)
         {
             LivePush();
         }
 
-        private void adxRibbonMenuPushLiveNew_OnClick(object sender, IRibbonControl control, bool pressed)
+        private void adxRibbonButtonPushLiveNew_OnClick(object sender, IRibbonControl control, bool pressed)
         {
             CreatePageDialog dialog = new CreatePageDialog();
             dialog.StartPosition = FormStartPosition.CenterParent;
@@ -2042,12 +2041,12 @@ namespace fendenix
             }
         }
 
-        private void adxRibbonMenuPullLiveFrom_OnClick(object sender, IRibbonControl control, bool pressed)
+        private void adxRibbonButtonPullLiveFrom_OnClick(object sender, IRibbonControl control, bool pressed)
         {
             LivePull(PageSelectionDialog.SelectedPage);
         }
 
-        private void adxRibbonMenuPullLiveChoose_OnClick(object sender, IRibbonControl control, bool pressed)
+        private void adxRibbonButtonPullLiveChoose_OnClick(object sender, IRibbonControl control, bool pressed)
         {
            LivePull();
         }
