@@ -47,26 +47,26 @@ namespace fendenix
         public RangeConverter RangeConverter { get; private set; }
         public LinkManager Links { get; private set; }
 
-        public PushProxy GetOrCreatePushProxy(string pageName, string folderName, int frequency, bool valuesOnly)
+        public PushProxy GetOrCreatePushProxy(string pageName, string folderName, int frequency, bool update)
         {
-            string key = PushProxy.CreateKey(pageName, folderName, frequency, valuesOnly);
+            string key = PushProxy.CreateKey(pageName, folderName, frequency, update);
             lock (_pushProxies)
             {
                 PushProxy proxy;
                 if (!_pushProxies.TryGetValue(key, out proxy))
                 {
-                    proxy = new PushProxy(pageName, folderName, frequency, valuesOnly);
+                    proxy = new PushProxy(pageName, folderName, frequency, update);
                     _pushProxies[key] = proxy;
                 }
                 return proxy;
             }
         }
 
-        public void DeletePushProxy(string pageName, string folderName, int frequency, bool valuesOnly)
+        public void DeletePushProxy(string pageName, string folderName, int frequency, bool update)
         {
             lock (_pushProxies)
             {
-                _pushProxies.Remove(PushProxy.CreateKey(pageName, folderName, frequency, valuesOnly));
+                _pushProxies.Remove(PushProxy.CreateKey(pageName, folderName, frequency, update));
             }
         }
 

@@ -119,7 +119,7 @@ namespace fendenix
                 _page.Updates += OnPagePulled;
                 _page.PullInterval = MinUpdatingInterval();
                 _page.PullStart();
-                log.InfoFormat("iPullRTDProxy.Subscribe: [{0},{1}] Subscribe", FolderName, PageName);
+                log.InfoFormat("PullProxy.Subscribe: [{0},{1}] Subscribe", FolderName, PageName);
             }
         }
 
@@ -132,7 +132,7 @@ namespace fendenix
                 // Forgetting the sequence number makes the first pull after a resubscribe always
                 // notify.
                 LastSequenceNumber = -1;
-                log.InfoFormat("iPullRTDProxy.Unsubscribe: [{0},{1}] Unsubscribe", FolderName, PageName);
+                log.InfoFormat("PullProxy.Unsubscribe: [{0},{1}] Unsubscribe", FolderName, PageName);
             }
         }
 

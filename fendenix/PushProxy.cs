@@ -3,7 +3,6 @@ using Excel = Microsoft.Office.Interop.Excel;
 using ixverio;
 using System.Timers;
 using System.Windows.Forms;
-using Excel8 = Microsoft.Office.Interop.Excel;
 
 namespace fendenix
 {
@@ -12,22 +11,22 @@ namespace fendenix
         public string PageName { get; set; }
         public string FolderName { get; set; }
         public int Frequency { get; set; }
-        public bool ValuesOnly { get; set; }
+        public bool Update { get; set; }
         public int RTDTopicId { get; set; }
         public iPushRtdServer RtdServer { get; set; }
-        public bool RefeshDataPending { get; set; }
+        public bool RefreshDataPending { get; set; }
         /// <summary>
         /// The topic id stays at -1 until a topic is bound, so update notifications carry -1 if
         /// sent before binding.
         /// </summary>
-        public PushProxy(string pageName, string folderName, int frequency, bool valuesOnly)
+        public PushProxy(string pageName, string folderName, int frequency, bool update)
         {
             PageName = pageName;
             FolderName = folderName;
             Frequency = frequency;
-            ValuesOnly = valuesOnly;
+            Update = update;
             RTDTopicId = -1;
-            RefeshDataPending = false;
+            RefreshDataPending = false;
         }
 
         /// <summary>
@@ -58,7 +57,7 @@ namespace fendenix
             var page = Common.Instance.API.GetPageByName(FolderName,PageName);
             if( page != null )
             {
-                RefeshDataPending = true;
+                RefreshDataPending = true;
                 if( RtdServer != null )
                 {
                     RtdServer.UpdateNotify(RTDTopicId, RtdValue);
@@ -70,9 +69,9 @@ namespace fendenix
         /// Page and folder are lower-cased so keys ignore case, for example "Prices", "FX", 5,
         /// false gives "prices|fx|5|False".
         /// </summary>
-        public static string CreateKey(string pageName, string folderName, int frequency, bool valuesOnly)
+        public static string CreateKey(string pageName, string folderName, int frequency, bool update)
         {
-            return pageName.ToLower() + "|" + folderName.ToLower() + "|" + frequency.ToString() + "|" + valuesOnly.ToString();
+            return pageName.ToLower() + "|" + folderName.ToLower() + "|" + frequency.ToString() + "|" + update.ToString();
         }
     }
 }

@@ -13,17 +13,17 @@ namespace fendenix
         public string PageName { get; private set; }
         public string FolderName { get; private set; }
         public int Frequency { get; private set; }
-        public bool ValuesOnly { get; private set; }
+        public bool Update { get; private set; }
 
 
 
 
-        public PushRequestCompleted(string pageName, string folderName, int frequency, bool valuesOnly)
+        public PushRequestCompleted(string pageName, string folderName, int frequency, bool update)
         {
             this.PageName = pageName;
             this.FolderName = folderName;
             this.Frequency = frequency;
-            this.ValuesOnly = valuesOnly;
+            this.Update = update;
         }
 
 
@@ -41,9 +41,9 @@ namespace fendenix
             }
 
             // The proxy is looked up by the stored request values, not by the page passed in, so
-            // one page pushed with different frequency or values-only settings may reach a
+            // one page pushed with different frequency or update settings may reach a
             // different proxy.
-            PushProxy proxy = Common.Instance.GetOrCreatePushProxy(PageName, FolderName, Frequency, ValuesOnly);
+            PushProxy proxy = Common.Instance.GetOrCreatePushProxy(PageName, FolderName, Frequency, Update);
 
             // The status is forwarded whether or not it is OK, so the proxy sees failures as well.
             proxy.OnPushRequestComplete(status);

@@ -56,10 +56,10 @@ namespace fendenix
 		ADXExcelFunctionDescriptor tPullDisplayInfoDescriptor;
 		ADXExcelParameterDescriptor iPullDisplayInfo_item;
 		ADXExcelParameterDescriptor iPullDisplayInfo_pageName;
-		ADXExcelParameterDescriptor iPullDisplayinfo_folderName;
+		ADXExcelParameterDescriptor iPullDisplayInfo_folderName;
 //======================================================================== tPullTime
 		ADXExcelFunctionDescriptor tPullTimeDescriptor;
-		ADXExcelParameterDescriptor iPullTime_IntervalDescriptor;
+		ADXExcelParameterDescriptor iPullTime_intervalDescriptor;
 		ADXExcelParameterDescriptor iPullTime_textDescriptor;
 //======================================================================== End
 		private System.ComponentModel.IContainer components;
@@ -110,10 +110,10 @@ namespace fendenix
 			this.iPushExternalLink_displayText = new AddinExpress.MSO.ADXExcelParameterDescriptor(this.components);
 			this.tPullDisplayInfoDescriptor = new AddinExpress.MSO.ADXExcelFunctionDescriptor(this.components);
 			this.iPullDisplayInfo_pageName = new AddinExpress.MSO.ADXExcelParameterDescriptor(this.components);
-			this.iPullDisplayinfo_folderName = new AddinExpress.MSO.ADXExcelParameterDescriptor(this.components);
+			this.iPullDisplayInfo_folderName = new AddinExpress.MSO.ADXExcelParameterDescriptor(this.components);
 			this.iPullDisplayInfo_item = new AddinExpress.MSO.ADXExcelParameterDescriptor(this.components);
 			this.tPullTimeDescriptor = new AddinExpress.MSO.ADXExcelFunctionDescriptor(this.components);
-			this.iPullTime_IntervalDescriptor = new AddinExpress.MSO.ADXExcelParameterDescriptor(this.components);
+			this.iPullTime_intervalDescriptor = new AddinExpress.MSO.ADXExcelParameterDescriptor(this.components);
 			this.iPullTime_textDescriptor = new AddinExpress.MSO.ADXExcelParameterDescriptor(this.components);
 			// 
 			// ipushpull
@@ -298,7 +298,7 @@ namespace fendenix
 			this.tPullDisplayInfoDescriptor.FunctionName = "iPull" + fendenix.Properties.Resources.IPP_XLL_FUNCTION_NAME_BRANDING + "Display" +
     "Info";
 			this.tPullDisplayInfoDescriptor.ParameterDescriptors.Add(this.iPullDisplayInfo_pageName);
-			this.tPullDisplayInfoDescriptor.ParameterDescriptors.Add(this.iPullDisplayinfo_folderName);
+			this.tPullDisplayInfoDescriptor.ParameterDescriptors.Add(this.iPullDisplayInfo_folderName);
 			this.tPullDisplayInfoDescriptor.ParameterDescriptors.Add(this.iPullDisplayInfo_item);
 			// 
 			// iPullDisplayInfo_pageName
@@ -306,10 +306,10 @@ namespace fendenix
 			this.iPullDisplayInfo_pageName.Description = "The name of the Page you wish to query";
 			this.iPullDisplayInfo_pageName.ParameterName = "pageName";
 			// 
-			// iPullDisplayinfo_folderName
+			// iPullDisplayInfo_folderName
 			// 
-			this.iPullDisplayinfo_folderName.Description = "The name of the folder which contains the page";
-			this.iPullDisplayinfo_folderName.ParameterName = "folderName";
+			this.iPullDisplayInfo_folderName.Description = "The name of the folder which contains the page";
+			this.iPullDisplayInfo_folderName.ParameterName = "folderName";
 			// 
 			// iPullDisplayInfo_item
 			// 
@@ -323,13 +323,13 @@ namespace fendenix
 			this.tPullTimeDescriptor.Description = "Live time at the specified interval. Use to force a push that would otherwise no" +
     "t occur";
 			this.tPullTimeDescriptor.FunctionName = "iPull" + fendenix.Properties.Resources.IPP_XLL_FUNCTION_NAME_BRANDING + "Time";
-			this.tPullTimeDescriptor.ParameterDescriptors.Add(this.iPullTime_IntervalDescriptor);
+			this.tPullTimeDescriptor.ParameterDescriptors.Add(this.iPullTime_intervalDescriptor);
 			this.tPullTimeDescriptor.ParameterDescriptors.Add(this.iPullTime_textDescriptor);
 			// 
-			// iPullTime_IntervalDescriptor
+			// iPullTime_intervalDescriptor
 			// 
-			this.iPullTime_IntervalDescriptor.Description = "OPTIONAL: The number of seconds between updates. Default is 10 seconds";
-			this.iPullTime_IntervalDescriptor.ParameterName = "interval";
+			this.iPullTime_intervalDescriptor.Description = "OPTIONAL: The number of seconds between updates. Default is 10 seconds";
+			this.iPullTime_intervalDescriptor.ParameterName = "interval";
 			// 
 			// iPullTime_textDescriptor
 			// 
@@ -630,8 +630,8 @@ namespace fendenix
 				// A recalculation brought by the push status (the proxy's pending refresh) has
 				// nothing new to send.
 				var proxy = Common.Instance.GetOrCreatePushProxy(pageName, folderName, intInterval, boolUpdate);
-				if (proxy.RefeshDataPending)
-					proxy.RefeshDataPending = false;
+				if (proxy.RefreshDataPending)
+					proxy.RefreshDataPending = false;
 				else if (boolUpdate && !Common.Instance.API.PauseAllUpdates)
 				{
 					// A single cell arrives as its value, a block as a 0-based array.
@@ -755,17 +755,7 @@ namespace fendenix
 			/// </summary>
 			private static bool IsInFunctionWizard()
 			{
-				var inFuncWiz = false;
-				if (Module.IsInFunctionWizard && !IsInFindAndReplace.Check())
-				{
-					inFuncWiz = true;
-				}
-				else
-				{
-					inFuncWiz = false;
-				}
-
-				return inFuncWiz;
+				return Module.IsInFunctionWizard && !IsInFindAndReplace.Check();
 			}
 		}
 	}

@@ -25,7 +25,7 @@ namespace fendenix {
         {
             this.InitializeComponent();
 
-            log.InfoFormat("   ***   iPushRtd: Thread {0} in {1} with AppFolderID = {2}.",
+            log.InfoFormat("   ***   iPushRtd: Thread {0} in {1} with AppDomainID = {2}.",
             Thread.CurrentThread.ManagedThreadId,
             Thread.GetDomain().FriendlyName,
             Thread.GetDomainID().ToString());
