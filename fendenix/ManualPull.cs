@@ -86,14 +86,14 @@ namespace fendenix
         /// </summary>
         public override bool Assess(bool forcePull = false, bool removeFromWorkbook = true)
         {
-            bool isEditable = !IsValid();
+            bool isInvalid = !IsValid();
 
-            if (isEditable && removeFromWorkbook)
+            if (isInvalid && removeFromWorkbook)
             {
                 Remove();
             }
             
-            return isEditable;
+            return isInvalid;
         }
 
         public override bool IsValid()
@@ -120,9 +120,8 @@ namespace fendenix
 
         public override bool IsForThisWorkbook(Microsoft.Office.Interop.Excel.Workbook wb)
         {
-            Microsoft.Office.Interop.Excel.Workbook theWorkbook = wb;
             // Compares the range's own workbook against the one given, by reference.
-            if (this.ExcelRange.Parent.Parent as Microsoft.Office.Interop.Excel.Workbook == theWorkbook)
+            if (this.ExcelRange.Parent.Parent as Microsoft.Office.Interop.Excel.Workbook == wb)
             {
                 return true;
             }

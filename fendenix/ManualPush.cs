@@ -83,14 +83,14 @@ namespace fendenix
         /// </summary>
         public override bool Assess(bool forcePull = false, bool removeFromWorkbook = true)
         {
-            bool isEditable = !IsValid();
+            bool isInvalid = !IsValid();
 
-            if (isEditable && removeFromWorkbook)
+            if (isInvalid && removeFromWorkbook)
             {
                 Remove();
             }
             
-            return isEditable;
+            return isInvalid;
         }
 
         public override bool IsValid()
@@ -117,8 +117,7 @@ namespace fendenix
 
         public override bool IsForThisWorkbook(Microsoft.Office.Interop.Excel.Workbook wb)
         {
-            Microsoft.Office.Interop.Excel.Workbook theWorkbook = wb;
-            if (this.ExcelRange.Parent.Parent as Microsoft.Office.Interop.Excel.Workbook == theWorkbook)
+            if (this.ExcelRange.Parent.Parent as Microsoft.Office.Interop.Excel.Workbook == wb)
             {
                 return true;
             }
@@ -148,7 +147,6 @@ namespace fendenix
             try
             {
                 ExcelApp.Cursor = Microsoft.Office.Interop.Excel.XlMousePointer.xlWait;
-                object selection = ExcelApp.Selection;
                     // Can return null when the range yields no content, and reading status.OK then
                     // throws into the catch below.
                     ixverio.iPPStatus status = ManualPushManager.ManualPush(Page, ExcelRange);                    

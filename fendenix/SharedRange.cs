@@ -248,7 +248,7 @@ namespace fendenix
 
             Excel.Worksheet sheet = sheetObject as Excel.Worksheet;
             // Sheets are compared by COM reference, so changes on other sheets are ignored.
-            if (sheet != null && (object)sheet == (object)this.ExcelSheet)
+            if (sheet != null && sheet == this.ExcelSheet)
             {
                 try
                 {

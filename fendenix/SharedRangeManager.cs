@@ -59,23 +59,23 @@ namespace fendenix
             object excloc;
             object interval;
             object active;
-            object pushFirst;
+            object pushOnlyRange;
             object name = null;
 
             properties.TryGetValue("page_id", out page_id);
             properties.TryGetValue("excel_location", out excloc);
             properties.TryGetValue("interval", out interval);
             properties.TryGetValue("active", out active);
-            properties.TryGetValue("push_only_range", out pushFirst);
+            properties.TryGetValue("push_only_range", out pushOnlyRange);
             properties.TryGetValue("name", out name);
 
-            Excel.Range r = (ws as Excel._Worksheet).Range[excloc];
+            Excel.Range r = ws.Range[excloc];
             if (r != null)
             {
                 // Restored shares always pass false for the push-first flag and true for
                 // overwriting formulas. The stored push_only_range string goes in instead.
                 // Convert.ToInt32 and Convert.ToBoolean turn a missing key (null) into 0 or false.
-                SharedRange newShare = new SharedRange(r, Convert.ToInt32(page_id), Convert.ToInt32(interval), Convert.ToBoolean(active), false, id, pushFirst as String, name as String, true);
+                SharedRange newShare = new SharedRange(r, Convert.ToInt32(page_id), Convert.ToInt32(interval), Convert.ToBoolean(active), false, id, pushOnlyRange as String, name as String, true);
                 LiveComponentManager.LiveComponents.Add(newShare);
                 return newShare;
             }
@@ -136,11 +136,11 @@ namespace fendenix
             return null;
         }
 
-        internal void AddToPendingUpdates(SharedRange dp)
+        internal void AddToPendingUpdates(SharedRange share)
         {
             lock (this.pendingUpdates)
             {
-                this.pendingUpdates.Add(dp);
+                this.pendingUpdates.Add(share);
                 // The set keeps one entry per share, so repeated updates before the next write
                 // collapse into one. The message tells the ribbon there is new page content, so
                 // WritePendingUpdates can run later.
@@ -170,9 +170,9 @@ namespace fendenix
             }
         }
 
-        private bool SheetUpdateSuccessful(SharedRange dp)
+        private bool SheetUpdateSuccessful(SharedRange share)
         {
-            return dp.UpdateSheet(true);
+            return share.UpdateSheet(true);
         }
 
         /// <summary>

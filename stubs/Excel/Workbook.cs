@@ -247,9 +247,7 @@ namespace Microsoft.Office.Interop.Excel
         }
     }
 
-    public interface _Worksheet { RangeIndexer Range { get; } }
-
-    public class Worksheet : _Worksheet
+    public class Worksheet
     {
         static int _nextId;
         static readonly Dictionary<int, Worksheet> _byId = new Dictionary<int, Worksheet>();
