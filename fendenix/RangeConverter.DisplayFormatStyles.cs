@@ -19,8 +19,8 @@ namespace fendenix
             // below, mimicking Excel's default of numbers right, booleans centred, text left.
             double val;
             bool isNum = Double.TryParse(cellValue, out val);
-            bool isBool;
-            bool isBool2 = Boolean.TryParse(cellValue, out isBool);
+            bool boolValue;
+            bool isBool = Boolean.TryParse(cellValue, out boolValue);
             
             DisplayFormat df = currentCell.DisplayFormat;
             String backColor = toIPPColor(Convert.ToInt32(df.Interior.Color));
@@ -89,7 +89,7 @@ namespace fendenix
                     }
                     else
                     {
-                        if (isBool2)
+                        if (isBool)
                         {
                             textAlign = "center";
                         }

@@ -119,8 +119,6 @@ namespace fendenix
                         formula = app.ConvertFormula(formula, XlReferenceStyle.xlA1, XlReferenceStyle.xlR1C1);
                         formula = app.ConvertFormula(formula, XlReferenceStyle.xlR1C1, XlReferenceStyle.xlA1, Type.Missing, currentCell);
 
-                        object currVal = currentCell.Value;
-
                         // The formula is evaluated on the cell's own sheet so unqualified
                         // references resolve there, and the result is treated as a boolean.
                         if (currentSheet.Evaluate(formula))

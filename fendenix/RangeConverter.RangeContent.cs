@@ -22,8 +22,6 @@ namespace fendenix
                 return new ixverio.Content(0, 0);
             }
 
-            Dictionary<string, string> from = new Dictionary<string, string>();
-
             int rows = sourceRange.Rows.Count;
             int cols = sourceRange.Columns.Count;
 
@@ -100,8 +98,7 @@ namespace fendenix
                                 {
                                     try
                                     {
-                                        System.Drawing.Color c1 = ColorTranslator.FromHtml("#" + strValue);
-                                        currentCell.Interior.Color = ColorTranslator.ToOle(c1);
+                                        currentCell.Interior.Color = ColorTranslator.ToOle(ColorTranslator.FromHtml("#" + strValue));
                                     }
                                     catch { }
                                 }
@@ -169,10 +166,10 @@ namespace fendenix
                             if (c == 0 && currentIppCell.Styles.TryGetValue("height", out strValue))
                             {
                                 strValue = strValue.Replace("px", String.Empty);
-                                int iWidth = 0;
-                                if (Int32.TryParse(strValue, out iWidth))
+                                int iHeight = 0;
+                                if (Int32.TryParse(strValue, out iHeight))
                                 {
-                                    currentCell.RowHeight = PixelsToPoints(iWidth);
+                                    currentCell.RowHeight = PixelsToPoints(iHeight);
                                 }
                             }
                             if (currentIppCell.Styles.TryGetValue("text-align", out strValue))

@@ -19,10 +19,10 @@ namespace fendenix
             
 
             // Is the cell content numeric? Neccessary to manage alignment. 
-            double intValue;
+            double numericValue;
             // TryParse uses the current culture, so what counts as numeric depends on the user's
             // locale settings. This affects the default alignment and the negative-red check.
-            Boolean isNumeric = double.TryParse(cellValue, out intValue);
+            Boolean isNumeric = double.TryParse(cellValue, out numericValue);
 
             // Is the cell content logical? Neccesary to manage alignment.
             Boolean boolValue;
@@ -46,7 +46,7 @@ namespace fendenix
             // wins over it.
             if(negred == 1)
             {
-                if(isNumeric && intValue < 0)
+                if(isNumeric && numericValue < 0)
                 {
                     color_dictkey = 3;
                 }
@@ -232,34 +232,34 @@ namespace fendenix
         /// </summary>
         private void ConvertIPPBorderStyle(string side, ixverio.Cell newCellData, Range destCell)
         {
-            if (newCellData.Styles.TryGetValue((side + "bs"), out string result))
+            if (newCellData.Styles.TryGetValue((side + "bs"), out string borderStyle))
             {
                 // check if border style is defined and not none (if it is we don't need to worry about the other bits)
-                if (StringToExcelLineStyle(result) != XlLineStyle.xlLineStyleNone)
+                if (StringToExcelLineStyle(borderStyle) != XlLineStyle.xlLineStyleNone)
                 {
                     // Try convert these to excel specifics
-                    if (newCellData.Styles.TryGetValue((side + "bw"), out string result2))
+                    if (newCellData.Styles.TryGetValue((side + "bw"), out string borderWeight))
                     {
 
-                        destCell.Borders[StringToExcelBorderSide(side)].LineStyle = StringToExcelLineStyle(result);
+                        destCell.Borders[StringToExcelBorderSide(side)].LineStyle = StringToExcelLineStyle(borderStyle);
                         // Weight is set after LineStyle here. A missing weight key falls back to
                         // thin.
-                        destCell.Borders[StringToExcelBorderSide(side)].Weight = StringToExcelBorderWeight(result2);
+                        destCell.Borders[StringToExcelBorderSide(side)].Weight = StringToExcelBorderWeight(borderWeight);
                     }
                     else
                     {
-                        destCell.Borders[StringToExcelBorderSide(side)].LineStyle = StringToExcelLineStyle(result);
+                        destCell.Borders[StringToExcelBorderSide(side)].LineStyle = StringToExcelLineStyle(borderStyle);
                         destCell.Borders[StringToExcelBorderSide(side)].Weight = XlBorderWeight.xlThin;
                     }
-                    if (newCellData.Styles.TryGetValue((side + "bc"), out string result3))
+                    if (newCellData.Styles.TryGetValue((side + "bc"), out string borderColor))
                     {
-                        // try convert result3 from "000000" or some such into an OLE colour number
+                        // try convert the colour from "000000" or some such into an OLE colour number
                         try
                         {
                             // Colour strings are hex without the leading '#'. A value such as
                             // "none" that cannot be parsed is ignored, and the border keeps its
                             // existing colour.
-                            destCell.Borders[StringToExcelBorderSide(side)].Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.ColorTranslator.FromHtml("#" + result3));
+                            destCell.Borders[StringToExcelBorderSide(side)].Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.ColorTranslator.FromHtml("#" + borderColor));
                         }
                         catch { }
                     }
@@ -362,8 +362,7 @@ namespace fendenix
 
         private XlLineStyle ConvertToExcelBorderStyle(string style)
         {
-            XlLineStyle new_style = XlLineStyle.xlLineStyleNone;
-            return new_style;
+            return XlLineStyle.xlLineStyleNone;
         }
 
         private string ExcelLineStyleToString(XlLineStyle style)

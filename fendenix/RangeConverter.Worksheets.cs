@@ -136,12 +136,12 @@ namespace fendenix
             {
                 // Rows and columns are clamped to at least 1 so the live range is never
                 // degenerate, even for empty content.
-                int vx = selectedPage.Content.Cols > 0 ? selectedPage.Content.Cols : 1;
-                int vy = selectedPage.Content.Rows > 0 ? selectedPage.Content.Rows : 1;
+                int cols = selectedPage.Content.Cols > 0 ? selectedPage.Content.Cols : 1;
+                int rows = selectedPage.Content.Rows > 0 ? selectedPage.Content.Rows : 1;
                 Excel.Range tl = ws.Cells[9, 2];
                 // Live data starts at row 9 beneath the setup cells, hence the offset of 8 rows;
                 // for 3x4 content the range is B9:E11.
-                Excel.Range br = ws.Cells[vy + 8, vx + 1];
+                Excel.Range br = ws.Cells[rows + 8, cols + 1];
                 rg = ws.Range[tl, br];
 
                 ws.Cells[2, 2].Value = "Page:";
@@ -242,8 +242,7 @@ namespace fendenix
                         // still lets the other be set and the loop continue.
                         try
                         {
-                            string stylebg = toIPPColor(Convert.ToInt32(format.Interior.Color));
-                            cell.Styles["background-color"] = stylebg;
+                            cell.Styles["background-color"] = toIPPColor(Convert.ToInt32(format.Interior.Color));
                         }
                         catch (Exception ex)
                         {
@@ -251,8 +250,7 @@ namespace fendenix
                         }
                         try
                         {
-                            string style = toIPPColor(Convert.ToInt32(format.Font.Color));
-                            cell.Styles["color"] = style;
+                            cell.Styles["color"] = toIPPColor(Convert.ToInt32(format.Font.Color));
                         }
                         catch (Exception ex)
                         {
