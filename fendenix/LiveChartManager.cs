@@ -150,7 +150,7 @@ namespace fendenix
             LiveComponentManager.LiveComponents.Add(liveChart);
             // Chart.Parent is the ChartObject, its Parent the sheet and that one's Parent the
             // workbook. Marking it unsaved makes the next save write the settings.
-            var workbook = ((dynamic)theChart.Parent).Parent.Parent as Microsoft.Office.Interop.Excel.Workbook;
+            var workbook = theChart.Parent.Parent.Parent as Microsoft.Office.Interop.Excel.Workbook;
             if (workbook != null)
             {
                 workbook.Saved = false;
@@ -180,7 +180,7 @@ namespace fendenix
                 {
                     // Interval again comes from config, not from the stored "interval" value.
                     // Missing page_id or active values convert to 0 and false.
-                    var liveChart = new LiveChart(chart, Convert.ToInt32( pageId), Convert.ToInt32(interval), Convert.ToBoolean(active), id, name as string);
+                    var liveChart = new LiveChart(chart, Convert.ToInt32( pageId), interval, Convert.ToBoolean(active), id, name as string);
                     LiveComponentManager.LiveComponents.Add(liveChart);
                     return liveChart;
                 }
@@ -218,9 +218,9 @@ namespace fendenix
                     var ncharts = ((Microsoft.Office.Interop.Excel.ChartObjects)ws.ChartObjects(System.Type.Missing)).Count;
                     for (int i = 1; i <= ncharts; ++i)
                     {
-                        if ((dynamic)(((Microsoft.Office.Interop.Excel.ChartObject)ws.ChartObjects(i)).Name) == chartName)
+                        if (((Microsoft.Office.Interop.Excel.ChartObject)ws.ChartObjects(i)).Name == chartName)
                         {
-                            theChart = (Microsoft.Office.Interop.Excel.Chart)((Microsoft.Office.Interop.Excel.ChartObject)ws.ChartObjects((dynamic)i)).Chart;
+                            theChart = ((Microsoft.Office.Interop.Excel.ChartObject)ws.ChartObjects(i)).Chart;
                             break;
                         }
                     }
@@ -237,7 +237,6 @@ namespace fendenix
 
         public bool ChartLive(Chart c)
         {
-            bool retVal = false;
             foreach(LiveComponent lc in LiveComponents)
             {
                 var lch = lc as LiveChart;
@@ -249,7 +248,7 @@ namespace fendenix
                     }
                 }
             }
-            return retVal;
+            return false;
         }
     }
 }

@@ -48,7 +48,7 @@ namespace fendenix
                     lc.PageName, lc.FolderName, lc.StatusMessage, lc.Active, "", "", lc.ManualActionCaption, lc.PostManageActionCaption)];
                 row.Tag = lc;
                 SetImage(row, lc.DisplayImageIndex);
-                row.Cells[(int)COLUMN_STATUS].ToolTipText = lc.ExcelType;
+                row.Cells[COLUMN_STATUS].ToolTipText = lc.ExcelType;
                 HideUnusedButtons(row);
             }
             gridLive.ClearSelection();
@@ -198,10 +198,10 @@ namespace fendenix
         {
             foreach (DataGridViewRow row in gridLive.Rows)
             {
-                LiveComponent o = row.Tag as LiveComponent;
-                if (o != null)
+                LiveComponent lc = row.Tag as LiveComponent;
+                if (lc != null)
                 {
-                    row.Cells[COLUMN_IPP_STATUS].Value = o.StatusMessage;
+                    row.Cells[COLUMN_IPP_STATUS].Value = lc.StatusMessage;
                 }
             }
         }
@@ -226,11 +226,11 @@ namespace fendenix
         {
             foreach (DataGridViewRow row in gridLive.Rows)
             {
-                LiveComponent o = row.Tag as LiveComponent;
+                LiveComponent lc = row.Tag as LiveComponent;
                 // Runs every second; every row is assumed to carry a LiveComponent in its Tag,
                 // unlike UpdateStatusColumn which checks for null.
-                row.Cells[COLUMN_IPP_STATUS].Value = o.StatusMessage;
-                SetImage(row, o.DisplayImageIndex);
+                row.Cells[COLUMN_IPP_STATUS].Value = lc.StatusMessage;
+                SetImage(row, lc.DisplayImageIndex);
             }
         }
     }

@@ -85,7 +85,6 @@ namespace fendenix
         {
             try
             {
-                var sheet = theRange.Parent;
                 return theRange.get_Address(System.Type.Missing, System.Type.Missing, XlReferenceStyle.xlA1, external, System.Type.Missing);
             }
             catch(Exception )

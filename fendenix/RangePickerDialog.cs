@@ -81,17 +81,17 @@ namespace fendenix
 
                 Excel.Worksheet ws = Sh as Excel.Worksheet;
 
-                string v = selectedRange;
+                string rangeToSelect = selectedRange;
                 if (!string.IsNullOrEmpty(_selectedRange))
                 {
                     // The new address is joined with the original range into a multi-area
                     // reference, e.g. "$C$3,$A$1:$B$2", so both stay selected.
-                    v = selectedRange + "," + _selectedRange;
+                    rangeToSelect = selectedRange + "," + _selectedRange;
                 }
 
                 // Sh is not checked here. A non-worksheet sheet throws, and the exception is
                 // logged.
-                ws.Range[v].Select();
+                ws.Range[rangeToSelect].Select();
 
 
             }
