@@ -14,14 +14,14 @@ using Res = fendenix.Properties.Resources;
 
 namespace tests
 {
-    /// <summary>The ribbon's jobs, started as the Excel stand-in program starts the add-in, against the server stand-in.</summary>
+    /// <summary>The ribbon's commands, started as the Excel stand-in program starts the add-in, against the server stand-in.</summary>
     [Collection("server")]
     public class JobTests
     {
         static API Api => Common.Instance.API;
         static dynamic Sheet => Loader.App.ActiveSheet;
 
-        // The host with the add-in loaded once (the add-in keeps its host), then a new workbook per job; posted work runs at DoEvents.
+        // The host with the add-in loaded once (the add-in keeps its host), then a new workbook per test; posted work runs at DoEvents.
         static void Start(bool login)
         {
             if (Api.LoggedIn) Api.Logout();
@@ -35,8 +35,8 @@ namespace tests
         static ADXRibbonControl Ribbon(string caption) => Tree(Loader.Ribbon.Components<ADXRibbonTab>()).First(c => c.Caption == caption && !(c is ADXRibbonGroup));
         static ADXRibbonControl LoginGroup => Loader.Ribbon.Components<ADXRibbonTab>().First().Controls[0];
 
-        // Runs a job; message boxes get the answer and their texts are returned, other modal forms go to fill.
-        static List<string> Modal(Action job, Action<Form> fill = null, DialogResult answer = DialogResult.Yes)
+        // Runs an action; message boxes get the answer and their texts are returned, other modal forms go to fill.
+        static List<string> Modal(Action action, Action<Form> fill = null, DialogResult answer = DialogResult.Yes)
         {
             var shown = new List<string>();
             var seen = new HashSet<Form>(Application.OpenForms.Cast<Form>());
@@ -54,7 +54,7 @@ namespace tests
                     else f.BeginInvoke((Action)(() => fill(f)));
             };
             timer.Start();
-            try { job(); } finally { timer.Dispose(); }
+            try { action(); } finally { timer.Dispose(); }
             return shown;
         }
 

@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# The start: builds, starts the REST server stand-in on 127.0.0.1:8765 (where the shipped
+# Builds, then starts the REST server stand-in on 127.0.0.1:8765 (where the shipped
 # sollaDor.config points) and the Excel stand-in with the add-in; stops the server on exit.
 set -euo pipefail
 cd "$(dirname "$0")/../../.."
